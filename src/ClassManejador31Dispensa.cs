@@ -53,7 +53,7 @@ namespace ClienteMiderio
                     _xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, path, _idconvenio);
                     definir_directorios(_idconvenio, _nombreArchivo);
                     _nombreConvenio = "Dispensa";
-                    _urlValidador = "http://regrecetasoap.audibaires.com.ar/index.php";
+                    _urlValidador = ClassSession.url_dispensa ?? "http://regrecetasoap.audibaires.com.ar/index.php";
                     cl_Observador.Frm_Main.Frm_Observador.escribir(String.Format(System.Environment.NewLine + "-Dispensa"));
                     tercer_paso_XmlValida();
                 }

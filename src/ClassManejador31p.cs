@@ -5,7 +5,6 @@ using System.Net;
 using System.IO;
 using System.Xml;
 using System.Security.Cryptography;
-using CS2PHPCryptography;
 using System.Diagnostics;
 
 namespace ClienteMiderio

@@ -7,20 +7,21 @@ using MySql.Data.MySqlClient;
 using System.Windows.Forms;
 using ClienteMiderio;
 using System.Security.Cryptography;
+using System.Data;
 
 namespace ClienteMiderio
 {
     class ClassManejadorBD
     {
         /// <summary>
-        /// Every database method builds its connection from this string; TLS is required by
-        /// sslmode.
+        /// Every database method builds its connection from this string: the App.config setting
+        /// when present, else the fixed server, where TLS is required by sslmode.
         /// </summary>
         public static string conectar()
         {
             string cnx = "";
             {
-                cnx= "Server=db-server.example;port=53306;Database=db_handlerfacaf;Uid=DB_USER;Pwd=DB_PASSWORD;sslmode=Required;";
+                cnx= ClassSession.conexion ?? "Server=db-server.example;port=53306;Database=db_handlerfacaf;Uid=DB_USER;Pwd=DB_PASSWORD;sslmode=Required;";
             }
 
             return (cnx);
@@ -338,6 +339,26 @@ namespace ClienteMiderio
             {
                 MessageBox.Show("Ocurrio un inconveniente al actualizar la base de datos.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 ClassLogs.StgrabarError("Error al grabar log: " + ex.Message);
+            }
+        }
+        /// <summary>
+        /// Fills the grid with the log rows of the pharmacy in session, newest first.
+        /// </summary>
+        public static void rellenarDG(DataGridView dg)
+        {
+            string q = "SELECT fecha, descr FROM cliente_log WHERE cuit = @cuit AND cod_pami = @codpami ORDER BY fecha DESC, id DESC";
+            MySqlDataAdapter da = new MySqlDataAdapter(q, conectar());
+            da.SelectCommand.Parameters.AddWithValue("@cuit", ClassSession.cuit);
+            da.SelectCommand.Parameters.AddWithValue("@codpami", ClassSession.cod_pami);
+            DataTable dt = new DataTable();
+            try
+            {
+                da.Fill(dt);
+                dg.DataSource = dt;
+            }
+            catch (Exception ex)
+            {
+                ClassLogs.StgrabarError("Error al cargar log de actividad " + ex.Message);
             }
         }
         // Cargar las variables son los convenios x cuit

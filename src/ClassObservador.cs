@@ -39,7 +39,7 @@ namespace ClienteMiderio
             {
                 // The watchers are only held by their event handlers; nothing else keeps a
                 // reference to dispose them.
-                var watcher = new FileSystemWatcher(path);
+                var watcher = new FileSystemWatcher(path.Replace('\\', Path.DirectorySeparatorChar));
                 watcher.NotifyFilter = NotifyFilters.FileName;
                 watcher.Created += ArchivoValida;
                 watcher.EnableRaisingEvents = true;
@@ -60,7 +60,7 @@ namespace ClienteMiderio
             }
             // No watcher is created for the Itc folder, so ITC files are only handled at startup.
             // dtXml ignores "itc" in any case.
-            var watcher = new FileSystemWatcher(ClassSession.path+@"\MIDERIO\Valida\IDA");
+            var watcher = new FileSystemWatcher((ClassSession.path+@"\MIDERIO\Valida\IDA").Replace('\\', Path.DirectorySeparatorChar));
             watcher.NotifyFilter = NotifyFilters.FileName;
             watcher.Created += ArchivoValida;
             watcher.EnableRaisingEvents = true;
@@ -171,16 +171,16 @@ namespace ClienteMiderio
                             break;
 
                         case "490120":
-                            ClassConcentrador31PamiElec PamiElec = new ClassConcentrador31PamiElec(this);
+                            ClassManejador31ConveniosElec PamiElec = new ClassManejador31ConveniosElec(this);
                             PamiElec.primer_paso_XmlValida(name, full_path);
 
                             break;
                         case "290020":
-                            ClassConcentrador31PamiAutorizar pamiWs = new ClassConcentrador31PamiAutorizar(this);
+                            ClassManejador31p pamiWs = new ClassManejador31p(this);
                             pamiWs.primer_paso_XmlValida(name, full_path);
                             break;
                         case "20010":
-                            ClassConcentrador31PamiAnular APamiWs = new ClassConcentrador31PamiAnular(this);
+                            ClassManejador31p APamiWs = new ClassManejador31p(this);
                             APamiWs.primer_paso_XmlValida(name, full_path);
                             break;
                         default:
@@ -190,7 +190,7 @@ namespace ClienteMiderio
                 }
                 else
                 {
-                    ClassManejador20Pami PamiWsOx = new ClassManejador20Pami(this);
+                    ClassManejador20APami PamiWsOx = new ClassManejador20APami(this);
                     PamiWsOx.primer_paso_XmlValida(name, full_path);
                 }
 

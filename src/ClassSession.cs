@@ -39,6 +39,8 @@ namespace ClienteMiderio
 
 
         public static bool esTest = false;
+        // From App.config at start; null when the setting is absent.
+        public static string conexion, url_dispensa;
 
     }
 }

@@ -7,10 +7,11 @@ using iTextSharp.text.pdf;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Xml;
+using SkiaSharp;
 
 namespace ClienteMiderio
 {
-    class ClassPdfDispensa
+    class ClassPdf
     {
         string respuesta;
         string nombre;
@@ -25,8 +26,9 @@ namespace ClienteMiderio
         float total_receta=0;
         float total_os = 0;
         float total_co_os = 0;
-        public ClassPdfDispensa(string Xml, string Nombre, string Path, string Convenio)
+        public ClassPdf(string Xml, string Nombre, string Path, string Convenio, bool Tresuno)
         {
+            tresuno = Tresuno;
             // A plain substring test on the raw reply. Any occurrence of the start tag, even
             // inside text or comments, switches on co-insurance mode, which later removes the
             // Email line from the footer.
@@ -56,7 +58,7 @@ namespace ClienteMiderio
             doc = new Document(PageSize.A6, 10f, 10f, 5f, 5f);
 
             //// Using a normal font
-            iTextSharp.text.Font _standardFont = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.HELVETICA, 8, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.BLACK);
+            iTextSharp.text.Font _standardFont = new iTextSharp.text.Font(iTextSharp.text.Font.HELVETICA, 8, iTextSharp.text.Font.NORMAL, new iTextSharp.text.BaseColor(Color.Black));
 
             Paragraph saltoDeLinea1 = new Paragraph("                                                       ");
 
@@ -88,8 +90,8 @@ namespace ClienteMiderio
             string num_rec = buscar_nodo("", xml, "Formulario", "Numero");
 
             //convertimos el valor del num_ref a codigo de barras
-            iTextSharp.text.Image codeBmp = iTextSharp.text.Image.GetInstance(convertir_barcode(num_ref), System.Drawing.Imaging.ImageFormat.Bmp);
-            iTextSharp.text.Image codeBmp2 = iTextSharp.text.Image.GetInstance(convertir_barcode(num_rec), System.Drawing.Imaging.ImageFormat.Bmp);
+            iTextSharp.text.Image codeBmp = iTextSharp.text.Image.GetInstance(convertir_barcode(num_ref), SKEncodedImageFormat.Png);
+            iTextSharp.text.Image codeBmp2 = iTextSharp.text.Image.GetInstance(convertir_barcode(num_rec), SKEncodedImageFormat.Png);
 
             // Stored here for crear_datos_caratula, which runs later and prints it as the
             // validation number.
@@ -143,14 +145,14 @@ namespace ClienteMiderio
         public void crear_cabezera(Document doc, iTextSharp.text.Font _standardFont, Paragraph saltoDeLinea1)
         {
             Paragraph header = new Paragraph();
-            header.Font = FontFactory.GetFont(FontFactory.HELVETICA, 9, iTextSharp.text.Font.BOLD, BaseColor.BLACK);
+            header.Font = FontFactory.GetFont(FontFactory.HELVETICA, 9, iTextSharp.text.Font.BOLD, new BaseColor(Color.Black));
 
 
 
             DateTime aDate = DateTime.Now;
             String th_date = aDate.ToString("dd/MM/yyyy");
 
-            header.Add(convenio + " " + th_date + " Cliente de Validación Miderio");
+            header.Add(new Chunk(convenio + " " + th_date + " Cliente de Validación Miderio"));
             doc.Add(header);
 
         }
@@ -302,7 +304,7 @@ namespace ClienteMiderio
 
         public void crear_medicamentos(Document doc, iTextSharp.text.Font _standardFont, Paragraph saltoDeLinea1, string xml)
         {
-            iTextSharp.text.Font _items = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.HELVETICA, 6, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.BLACK);
+            iTextSharp.text.Font _items = new iTextSharp.text.Font(iTextSharp.text.Font.HELVETICA, 6, iTextSharp.text.Font.NORMAL, new iTextSharp.text.BaseColor(Color.Black));
 
             //creamos la table1
             PdfPTable table = new PdfPTable(4);
@@ -355,9 +357,9 @@ namespace ClienteMiderio
                 {
                     trunc_alf = descr;
                 }
-                // The coverage share is the unit price times the percentage, not multiplied by the
-                // quantity. For example, unit 100, quantity 3 and 40% give suma 300 and imp_os 40.
-                float imp_os = float.Parse(imp_uni, CultureInfo.InvariantCulture.NumberFormat) * float.Parse(cobertura, CultureInfo.InvariantCulture.NumberFormat) / 100;
+                // The coverage share is the item total times the percentage. For example, unit
+                // 100, quantity 3 and 40% give suma 300 and imp_os 120.
+                float imp_os = suma * float.Parse(cobertura, CultureInfo.InvariantCulture.NumberFormat) / 100;
                 total_os = total_os + imp_os;
 
                 PdfPCell stationCell = new PdfPCell(new Phrase(nro_item + " Alf: " + trunc_alf + " Cant: " + cantidad, _items));
@@ -399,7 +401,7 @@ namespace ClienteMiderio
 
         public void crear_coseguro(Document doc, iTextSharp.text.Font _standardFont, Paragraph saltoDeLinea1, string xml)
         {
-            iTextSharp.text.Font _items = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.HELVETICA, 6, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.BLACK);
+            iTextSharp.text.Font _items = new iTextSharp.text.Font(iTextSharp.text.Font.HELVETICA, 6, iTextSharp.text.Font.NORMAL, new iTextSharp.text.BaseColor(Color.Black));
 
             PdfPCell stationCell3 = new PdfPCell(new Phrase("", _standardFont));
 
@@ -466,9 +468,9 @@ namespace ClienteMiderio
                 {
                     trunc_alf = descr;
                 }
-                // Co-insurance shares follow the same unit-price-times-percentage rule and feed
+                // Co-insurance shares follow the same item-total-times-percentage rule and feed
                 // total_co_os, which the summary uses.
-                float imp_os = float.Parse(imp_uni, CultureInfo.InvariantCulture.NumberFormat) * float.Parse(cobertura, CultureInfo.InvariantCulture.NumberFormat) / 100;
+                float imp_os = suma * float.Parse(cobertura, CultureInfo.InvariantCulture.NumberFormat) / 100;
                 // The amount is added before the "0" check, so items hidden from the list still
                 // count. Their share is zero only when the percentage is zero.
                 total_co_os = total_co_os + imp_os;
@@ -720,11 +722,11 @@ namespace ClienteMiderio
             return result;
         }
 
-        public System.Drawing.Image convertir_barcode(string data)
+        public SKBitmap convertir_barcode(string data)
         {
             Barcode128 code128 = new Barcode128();
             code128.Code = data;
-            System.Drawing.Image bm = code128.CreateDrawingImage(Color.Black, Color.White);
+            SKBitmap bm = code128.CreateDrawingImage(Color.Black, Color.White);
             return bm;
         }
 

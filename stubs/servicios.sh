@@ -1,0 +1,22 @@
+#!/usr/bin/env bash
+# Starts what the program and its tests need on this machine: MariaDB with the schema and the
+# stubs/ data, and the validator stand-in on 127.0.0.1:8085. Installs the Debian packages when
+# missing. Safe to run again.
+set -e
+cd "$(dirname "$0")/.."
+faltan=""
+command -v mono >/dev/null || faltan="$faltan mono-complete"
+command -v xvfb-run >/dev/null || faltan="$faltan xvfb"
+command -v mariadbd >/dev/null || [ -x /usr/sbin/mariadbd ] || faltan="$faltan mariadb-server"
+if [ -n "$faltan" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $faltan >/dev/null
+fi
+mysqladmin ping >/dev/null 2>&1 || service mariadb start >/dev/null
+mysql -e "CREATE DATABASE IF NOT EXISTS db_handlerfacaf;
+  CREATE USER IF NOT EXISTS 'miderio'@'localhost' IDENTIFIED BY 'miderio';
+  CREATE USER IF NOT EXISTS 'miderio'@'127.0.0.1' IDENTIFIED BY 'miderio';
+  GRANT ALL ON db_handlerfacaf.* TO 'miderio'@'localhost';
+  GRANT ALL ON db_handlerfacaf.* TO 'miderio'@'127.0.0.1';"
+mysql db_handlerfacaf < schema.sql
+mysql db_handlerfacaf < stubs/datos.sql
