@@ -15,7 +15,7 @@ INSERT INTO miderio_validadores (id_validador, id_art, tipo_xml, descr, descr_co
   (300, 0, NULL, 'OSANTERIOR', 'Obra social formato anterior', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
   (444, 123, NULL, 'ARTNORTE', 'ART Norte', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
   (444, 124, NULL, 'ARTSUR', 'ART Sur', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
-  (500807, 0, NULL, 'PAMI', 'PAMI', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
+  (500807, 0, NULL, 'PAMI', 'MIDERIO-PAMI', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
   (600, 0, NULL, 'SINTEST', 'Obra social sin test', 'http://127.0.0.1:8085/validar', ''),
   (700, 0, NULL, 'OTRAOS', 'Obra social de otra farmacia', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test'),
   (800, 0, NULL, 'DISPENSA', 'Dispensa', 'http://127.0.0.1:8085/validar', 'http://127.0.0.1:8085/test');

@@ -20,3 +20,9 @@ mysql -e "CREATE DATABASE IF NOT EXISTS db_handlerfacaf;
   GRANT ALL ON db_handlerfacaf.* TO 'miderio'@'127.0.0.1';"
 mysql db_handlerfacaf < schema.sql
 mysql db_handlerfacaf < stubs/datos.sql
+# The validator stand-in, on 127.0.0.1:8085 unless it already answers there.
+if ! (exec 3<>/dev/tcp/127.0.0.1/8085) 2>/dev/null; then
+  dotnet build stubs/Validador -v q -nologo >/dev/null
+  nohup mono stubs/Validador/bin/Debug/net48/Validador.exe 8085 >/tmp/validador.log 2>&1 &
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8085) 2>/dev/null && break; sleep 0.2; done
+fi
