@@ -71,6 +71,7 @@ namespace ClienteMiderio
                               ClassManejadorXml.generar_xlm_error(pathRta,pathBkp,_xmlstring,"", " - (Error:1014) Convenio sin test");//escribimos error en xlms
                               double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);
+                              return;
                            }  
                         }
                         else//metodo de produccion

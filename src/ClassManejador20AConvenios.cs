@@ -114,6 +114,7 @@ namespace ClienteMiderio
                                 // Milliseconds to seconds, for example 1520 ms gives 1.52.
                                 double tt = watch.ElapsedMilliseconds * 0.001;
                                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
+                                return;
                             }
                         }
                         // Replaces the Prestador code in the outgoing XML with the code configured

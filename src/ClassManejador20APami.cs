@@ -97,9 +97,8 @@ namespace ClienteMiderio
                         {
                             cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-Modo Test"+ System.Environment.NewLine);
                             _urlValidador = conv.Value[5].ToString();
-                            // An empty test URL writes error 1014 and deletes the input. The loop
-                            // still goes on, and since the agreement name is already set, the flow
-                            // can continue to the later steps.
+                            // An empty test URL writes error 1014, deletes the input and ends the
+                            // flow here.
                             if (_urlValidador == "")
                             {
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1014) Convenio sin test" + System.Environment.NewLine);
@@ -107,6 +106,7 @@ namespace ClienteMiderio
                                 double l = watch.ElapsedMilliseconds * 0.001;
                                 ClassManejadorXml.borrar_xml(_fullpath);
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
+                                return;
 
                             }
                         }

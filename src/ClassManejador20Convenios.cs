@@ -81,6 +81,7 @@ namespace ClienteMiderio
                     // authorised list, the folder keys and the reply. A non-numeric code throws
                     // here and only reaches the log in the catch below.
                     _idconvenio = Convert.ToInt32(ClassManejadorXml.buscar_nodo("", _xmlstring, "Financiador", "Codigo")).ToString(); // --> Determina el numero del convenio
+                    definir_directorios(_idconvenio, _nombreArchivo); // --> convenios y carpetas temporales
                     if (_idconvenio.Length > 3)
                     {
                         String cov = _idconvenio.Substring(0, 3);
@@ -91,6 +92,7 @@ namespace ClienteMiderio
                             ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1015) Art en 2.0");
                             double timex2 = watch.ElapsedMilliseconds * 0.001;
                             cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex2 + " segundos." + Environment.NewLine);
+                            return;
                         }
                     }
                     string nodo_validador_path = ClassManejadorXml.buscar_ruta_nodo("", _xmlstring, "Validador", "Nombre"); // encuentra el path del nodo del validador
@@ -98,8 +100,6 @@ namespace ClienteMiderio
                     // before the request is built.
                     _xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, nodo_validador_path, _idconvenio); // reemplaza el validador por el convenio
 
-
-                    definir_directorios(_idconvenio, _nombreArchivo); // --> convenios y carpetas temporales
 
                     // Layout of each authorised entry as read here: [1] code sent as Prestador,
                     // [2] agreement number, [3] production url, [4] display name, [5] test url. If
@@ -124,6 +124,7 @@ namespace ClienteMiderio
                                     ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", " -(Error:1014) Convenio sin test");
                                     double timex3 = watch.ElapsedMilliseconds * 0.001;
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex3 + " segundos." + Environment.NewLine);
+                                    return;
                                 }
                             }
                             else

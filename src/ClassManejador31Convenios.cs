@@ -118,6 +118,7 @@ namespace ClienteMiderio
                                 ClassManejadorXml.borrar_xml(_fullpath);
                                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
+                                return;
                             }
                         }
                         else

@@ -103,6 +103,7 @@ namespace ClienteMiderio
 
                                 var t = watch.ElapsedMilliseconds * 0.001;
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + t + " segundos." + System.Environment.NewLine);
+                                return;
                             }
                         }
                         else

@@ -82,8 +82,7 @@ namespace ClienteMiderio
                         {
                             cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-Modo Test" + System.Environment.NewLine);
                             _urlValidador = entry.Value[5].ToString();                            
-                            // An empty test URL writes an error response here. _nombreConvenio is
-                            // already set, though, so the checks below still run for this file.
+                            // An empty test URL writes an error response here and ends the flow.
                             if (_urlValidador == "")
                             {
                                 ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + _idconvenio);
@@ -93,6 +92,7 @@ namespace ClienteMiderio
                                 // 1.53.
                                 double elap = watch.ElapsedMilliseconds * 0.001;
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + elap + " segundos." + System.Environment.NewLine);                                                           
+                                return;
                             }
                         }
                         else

@@ -50,7 +50,7 @@ namespace Validador
                     else
                     {
                         string pedido = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                        salida = Encoding.UTF8.GetBytes(Sobre(Responder(pedido)));
+                        salida = Encoding.UTF8.GetBytes(Sobre(Responder(pedido, ctx.Request.Url.AbsolutePath == "/test")));
                         ctx.Response.ContentType = "text/xml; charset=utf-8";
                     }
                     ctx.Response.OutputStream.Write(salida, 0, salida.Length);
@@ -64,8 +64,11 @@ namespace Validador
             }
         }
 
-        /// <summary>The answer MensajeADESFA for the one inside the SOAP post.</summary>
-        static string Responder(string pedido)
+        /// <summary>
+        /// The answer MensajeADESFA for the one inside the SOAP post; the test URL (/test) says
+        /// so in Rta/Descripcion.
+        /// </summary>
+        static string Responder(string pedido, bool prueba)
         {
             int inicio = pedido.IndexOf("<MensajeADESFA");
             int fin = pedido.IndexOf("</MensajeADESFA>") + "</MensajeADESFA>".Length;
@@ -138,7 +141,7 @@ namespace Validador
 
             XmlElement rta = Poner(encabezado, "Rta", null);
             Poner(rta, "CodRtaGeneral", motivos.Count == 0 ? "0" : motivos.Count.ToString());
-            Poner(rta, "Descripcion", motivos.Count == 0 ? "APROBADA" : "RECHAZADA");
+            Poner(rta, "Descripcion", (motivos.Count == 0 ? "APROBADA" : "RECHAZADA") + (prueba ? " (TEST)" : ""));
             Poner(rta, "Mensaje", motivos.Count == 0 ? "Operacion aprobada" + (referencia != null ? ", referencia " + referencia : "") : motivos[0]);
             if (referencia != null && (accion == "290020" || accion == "290120"))
             {
