@@ -59,6 +59,7 @@ namespace ClienteMiderio
                 }
                 else
                 {
+                    definir_directorios(_idconvenio, _nombreArchivo);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1030) Codigo Incorrecto de Dispensa." + System.Environment.NewLine + "Codigo detectado: " + _idconvenio + System.Environment.NewLine);
                     ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
                     double time_detection = watch.ElapsedMilliseconds * 0.001;
