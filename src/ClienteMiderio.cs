@@ -112,13 +112,21 @@ namespace ClienteMiderio
             }
         }
 
+        // Shows the form alone in the panel; a log window that was there is closed.
         private void mostrar_en_panel(Form frm)
         {
-            pnl_main.Controls.Clear();
-            frm.TopLevel = false;
-            frm.FormBorderStyle = FormBorderStyle.None;
-            frm.Dock = DockStyle.Fill;
-            pnl_main.Controls.Add(frm);
+            foreach (Control anterior in pnl_main.Controls.Cast<Control>().ToList())
+            {
+                if (anterior == frm_Observador) anterior.Hide();
+                else if (anterior != frm) anterior.Dispose();
+            }
+            if (!pnl_main.Controls.Contains(frm))
+            {
+                frm.TopLevel = false;
+                frm.FormBorderStyle = FormBorderStyle.None;
+                frm.Dock = DockStyle.Fill;
+                pnl_main.Controls.Add(frm);
+            }
             frm.Show();
         }
 
