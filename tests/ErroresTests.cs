@@ -48,6 +48,7 @@ namespace ClienteMiderio.Tests
                 Assert.True(Programa.Esperar(() => !p.Existe(@"IDA\caido.xml") && p.Existe(@"BKP\caidobkp.xml")));
                 Assert.Contains("(Error:1006) Error HTTP", p.Rta("caido"));
                 Assert.Contains("-(Error:1006) Error HTTP", p.Observador);
+                Assert.Contains("(Error:1006) Error HTTP", File.ReadAllText(p.Datos + "/MIDERIO/Logs/Errores.log"));
             }
         }
 
