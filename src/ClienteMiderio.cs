@@ -21,7 +21,6 @@ namespace ClienteMiderio
         {
             get { return frm_Observador; }
         }
-        private ClassObservador observador;
 
         public ClienteMiderio()
         {
@@ -61,7 +60,7 @@ namespace ClienteMiderio
             Text = "Cliente de Validación - " + ClassSession.nombre;
             mostrar_en_panel(frm_Observador);
             frm_Observador.escribir("Farmacia: " + ClassSession.nombre + Environment.NewLine + "ESPERANDO NUEVO ARCHIVO...." + Environment.NewLine);
-            observador = new ClassObservador(this);
+            new ClassObservador(this);
         }
 
         // Registers this install once (token), keeps its version current and starts the heartbeat.
