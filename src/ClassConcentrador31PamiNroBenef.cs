@@ -114,7 +114,13 @@ namespace ClienteMiderio
                  }      
             }
             catch (Exception ex)
-            { ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, "+ex.ToString()); } 
+            { ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, "+ex.ToString());
+                definir_directorios(_idconvenio,_nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);//escribimos en consola
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");//escribimos error en xlms
+                double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
+            } 
         }            
         public void tercer_paso_XmlValida()
         {
@@ -289,12 +295,14 @@ namespace ClienteMiderio
                 // Puts the pharmacy's own code back in place of the agreement's code, so that the
                 // saved reply shows the code that was in the request file.
                 node.InnerText = _codigoPami;
-                // Terminal is removed only when the reply carries the client marker, so a Terminal
-                // node that came in the original request is left as it was.
+                // The client marker is removed when the reply carries it, and Terminal with it only
+                // when the marker was all it held, so a Terminal node that came in the original
+                // request keeps its own data.
                 if(_xmlstringRta.Contains("<Bandera>Cliente</Bandera>"))
                 {  XmlNode node2 = doc.SelectSingleNode(ruta2);
                     XmlNode node3 = doc.SelectSingleNode(ruta3);
-                    node2.ParentNode.RemoveChild(node2); 
+                    node3.ParentNode.RemoveChild(node3);
+                    if (!node2.HasChildNodes) node2.ParentNode.RemoveChild(node2); 
 
                 } 
                 StringWriter sw = new StringWriter();
@@ -366,8 +374,8 @@ namespace ClienteMiderio
             int posicionInicio = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int posicionFin = _xmlstringRta.IndexOf("</CodAccion>");
             int largo = posicionFin - posicionInicio;//calculamos la longitud del elemento <CodAccion></CodAccion>
-            // A missing CodAccion tag throws here, before the try.
-            string CodAccion = _xmlstringRta.Substring(posicionInicio, largo);//obtenemos el elemento <CodAccion></CodAccion>
+            // A missing CodAccion tag gives a negative length and an empty action.
+            string CodAccion = largo < 0 ? "" : _xmlstringRta.Substring(posicionInicio, largo);//obtenemos el elemento <CodAccion></CodAccion>
             try
             {                                
                 int inicio1 = _xmlstringRta.IndexOf("<CodRtaGeneral>") + "<CodRtaGeneral>".Length;
@@ -422,12 +430,12 @@ namespace ClienteMiderio
         }
 
         /// <summary>
-        /// With "S" the files go under a subfolder per agreement, such as
-        /// Valida\&lt;folder&gt;\RTA\receta.xml; if no key matches the id, the paths stay null. In
-        /// the older layout, RTA, BKP and OPF hang directly under Valida.
+        /// With "S" the files of an authorised agreement go under its own subfolder, such as
+        /// Valida\&lt;folder&gt;\RTA\receta.xml. In the older layout, and for an agreement
+        /// without a folder, RTA, BKP and OPF hang directly under Valida.
         /// </summary>
         private void definir_directorios(string _idconvenio,string nombre)
-        {  if (ClassSession.adesfa=="S")//si funciona por nueva estructura
+        {  if (ClassSession.adesfa=="S" && ClassManejadorXml.comprobar_convenio(_idconvenio))//si funciona por nueva estructura
             {   //definimos directorio de OPF
               foreach (KeyValuePair<int, string> entry in ClassSession.convenios)
                {if(entry.Key.ToString()==_idconvenio){pathOpf=pathDirProg + @"\" + entry.Value.ToString()+ @"\OPF\" + nombre + ".pdf";}}
@@ -441,9 +449,9 @@ namespace ClienteMiderio
              else
              {//si funciona por estructura antigua
                  pathIda= String.Format(@"{0}\IDA", pathDirProg);//ruta ida
-                 pathRta= String.Format(@"{0}\RTA\"+ nombre + ".xml", pathDirProg);//ruta de respuesta del servidor
-                 pathBkp= String.Format(@"{0}\BKP\"+ nombre + "bkp.xml", pathDirProg);//ruta de backap
-                 pathOpf= String.Format(@"{0}\OPF\"+ nombre + ".pdf", pathDirProg);//ruta pdf bajado por opf
+                 pathRta= String.Format(@"{0}\RTA\{1}.xml", pathDirProg, nombre);//ruta de respuesta del servidor
+                 pathBkp= String.Format(@"{0}\BKP\{1}bkp.xml", pathDirProg, nombre);//ruta de backap
+                 pathOpf= String.Format(@"{0}\OPF\{1}.pdf", pathDirProg, nombre);//ruta pdf bajado por opf
              }                 
         }
         private XmlDocument quitar_declaracion(XmlDocument doc)

@@ -80,7 +80,7 @@ namespace ClienteMiderio
                 _codigoPami = ClassManejadorXml.buscar_nodo("", _xmlstring, "Prestador", "Codigo");
                 // Converting through Int32 normalises the id, so "007" becomes "7" before it is
                 // compared with the configured keys. A value that is not numeric throws and ends
-                // up in the catch, which logs it as error 1001.
+                // up in the catch, which answers error 1003.
                 _idconvenio = Convert.ToInt32(ClassManejadorXml.buscar_nodo("", _xmlstring, "Validador", "Nombre")).ToString();
                 // Agreement 444 is a shared validator name. For it, the real agreement id comes
                 // from the Version node.
@@ -161,9 +161,13 @@ namespace ClienteMiderio
             catch (Exception x)
             {
                 // Any exception in this step, including a non-numeric validator name or a failing
-                // lookup, is logged under the 1001 label and no response file is written from
-                // here.
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + x.ToString());
+                // lookup, is logged and answered as error 1003.
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + x.ToString());
+                this.definir_directorios(_idconvenio, this._nombreArchivo);
+                this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                double tt = watch.ElapsedMilliseconds * 0.001;
+                this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
         }
 
@@ -331,7 +335,7 @@ namespace ClienteMiderio
         {
             // "ErrorHttpPost" is 13 characters, so the first 13 characters carry the failure
             // marker and Substring(13) is the detail that follows it.
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
 
@@ -393,14 +397,15 @@ namespace ClienteMiderio
                 // Puts back the pharmacy's own code, undoing the per-agreement code that was
                 // substituted before sending.
                 x.InnerText = this._codigoPami;
-                // Removes the whole Terminal element (with its Bandera) only when it carries the
-                // flag added in the fourth step, so a Terminal that came in the original file
-                // stays.
+                // Removes the flag added in the fourth step, and the Terminal element with it only
+                // when the flag was all it held, so a Terminal that came in the original file
+                // stays with its data.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>"))
                 {
                     XmlNode y = doc.SelectSingleNode(buscar);
                     XmlNode bandera = doc.SelectSingleNode(banderabuscar);                    
-                    y.ParentNode.RemoveChild(y);
+                    bandera.ParentNode.RemoveChild(bandera);
+                    if (!y.HasChildNodes) y.ParentNode.RemoveChild(y);
                 }
                 StringWriter stringWriter = new StringWriter();
                 XmlTextWriter xmlTextWriter = new XmlTextWriter(stringWriter);
@@ -432,12 +437,12 @@ namespace ClienteMiderio
         {
             // Tag text extraction without parsing. For "<CodAccion>290020</CodAccion>" the start
             // is the tag index plus 11, and the length is the closing index minus that start,
-            // giving "290020". This runs outside the try, so a failure here is not handled in this
-            // method.
+            // giving "290020". This runs outside the try; a reply without the tag gives a negative
+            // length and an empty code.
             int el_codigoPaI = _xmlstringRta.IndexOf("<CodAccion>") + ("<CodAccion>").Length;
             int el_codigoPaF = _xmlstringRta.IndexOf("</CodAccion>");
             int el_codigoPaL = el_codigoPaF - el_codigoPaI;
-            string codigoPaCA = _xmlstringRta.Substring(el_codigoPaI, el_codigoPaL);
+            string codigoPaCA = el_codigoPaL < 0 ? "" : _xmlstringRta.Substring(el_codigoPaI, el_codigoPaL);
 
             try
             {
@@ -569,10 +574,10 @@ namespace ClienteMiderio
         /// <param name="nombre"></param>
         private void definir_directorios(string _idconvenio, string nombre)
         {
-            // With this flag set, each agreement has its own subfolder, named by the value stored
-            // for that key. If no key matches, the fields keep their earlier values, which on a
-            // new instance are null. pathIda is set only in the other branch.
-            if (ClassSession.adesfa == "S")
+            // With this flag set, each authorised agreement has its own subfolder, named by the
+            // value stored for that key; any other agreement uses the shared folders of the other
+            // branch. pathIda is set only in the other branch.
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
                 foreach (var item in ClassSession.convenios)
                 {
@@ -605,9 +610,9 @@ namespace ClienteMiderio
                 // Without per-agreement folders, all agreements share the RTA, BKP and OPF
                 // folders, so equal file names from different agreements overwrite each other.
                 this.pathIda = string.Format("{0}\\IDA", (object)this.pathDirProg);
-                this.pathRta = string.Format("{0}\\RTA\\" + nombre + ".xml", (object)this.pathDirProg);
-                this.pathBkp = string.Format("{0}\\BKP\\" + nombre + "bkp" + ".xml", (object)this.pathDirProg);
-                this.pathOpf = string.Format("{0}\\OPF\\" + nombre + ".pdf", (object)this.pathDirProg);
+                this.pathRta = string.Format("{0}\\RTA\\{1}.xml", (object)this.pathDirProg, nombre);
+                this.pathBkp = string.Format("{0}\\BKP\\{1}bkp" + ".xml", (object)this.pathDirProg, nombre);
+                this.pathOpf = string.Format("{0}\\OPF\\{1}.pdf", (object)this.pathDirProg, nombre);
             }            
         }
       

@@ -158,9 +158,15 @@ namespace ClienteMiderio
 
             catch (Exception a)
             {
-                // Any exception from the steps above ends up here with the 1001 label, whatever
-                // its cause. The input file is not deleted on this path.
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + a.ToString());
+                // Any exception from the steps above, such as an unknown letter code, answers
+                // error 1003 and deletes the input, as the other failure branches do.
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + a.ToString());
+                definir_directorios(_idconvenio, _nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                double l = watch.ElapsedMilliseconds * 0.001;
+                ClassManejadorXml.borrar_xml(_fullpath);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
             }
 
         }
@@ -367,13 +373,14 @@ namespace ClienteMiderio
                 // 1007.
                 node.InnerText = this._codigoPami;
 
-                // Removes the whole Terminal element that was added when sending, but only when
-                // the reply still carries the Cliente marker.
+                // Removes the Cliente marker added when sending, and the Terminal element with it
+                // when the marker was all it held, but only when the reply still carries it.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>"))
                 {
                     XmlNode node1 = xmldoc.SelectSingleNode(ruta_terminal);
                     XmlNode node2 = xmldoc.SelectSingleNode(ruta_bandera);
-                    node1.ParentNode.RemoveChild(node1);
+                    node2.ParentNode.RemoveChild(node2);
+                    if (!node1.HasChildNodes) node1.ParentNode.RemoveChild(node1);
                 }
 
                 var sw = new StringWriter();
@@ -398,11 +405,11 @@ namespace ClienteMiderio
         public void tercer_paso_rtaValida()
         {
             // CodAccion is read by plain string search, outside the try. If the tag is missing,
-            // IndexOf gives -1 and Substring throws without being handled here.
+            // IndexOf gives -1, the length is negative and the action is empty.
             int inicio = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int final = _xmlstringRta.IndexOf("</CodAccion>");
             int largo = final - inicio;
-            string procesai = _xmlstringRta.Substring(inicio, largo);
+            string procesai = largo < 0 ? "" : _xmlstringRta.Substring(inicio, largo);
 
              
             try
@@ -519,10 +526,9 @@ namespace ClienteMiderio
         #endregion
         private void definir_directorios(string _idconvenio, string nombre)
         {
-            // With adesfa set to "S", each agreement gets its own subfolder, named by its value in
-            // convenios. If no key matches, the paths stay unset, or keep the values from a
-            // previous file.
-            if (ClassSession.adesfa == "S")
+            // With adesfa set to "S", each authorised agreement gets its own subfolder, named by
+            // its value in convenios. Any other agreement uses the shared folders below.
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
 
                 foreach (KeyValuePair<int, string> conv in ClassSession.convenios)
@@ -555,9 +561,9 @@ namespace ClienteMiderio
             {
                 // pathIda is only set in this branch and is not read anywhere in this class.
                 this.pathIda = string.Format("{0}{1}", this.pathDirProg, @"\IDA");
-                this.pathRta = string.Format("{0}{1}" + nombre + ".xml", this.pathDirProg, @"\RTA\");
-                this.pathBkp = string.Format("{0}{1}" + nombre + "bkp.xml", this.pathDirProg, @"\BKP\");
-                this.pathOpf = string.Format("{0}{1}" + nombre + ".pdf", this.pathDirProg, @"\OPF\");
+                this.pathRta = string.Format("{0}{1}{2}.xml", this.pathDirProg, @"\RTA\", nombre);
+                this.pathBkp = string.Format("{0}{1}{2}bkp.xml", this.pathDirProg, @"\BKP\", nombre);
+                this.pathOpf = string.Format("{0}{1}{2}.pdf", this.pathDirProg, @"\OPF\", nombre);
             }
         }
         private System.Xml.XmlDocument quitar_declaracion(System.Xml.XmlDocument doc)

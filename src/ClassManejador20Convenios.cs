@@ -79,7 +79,7 @@ namespace ClienteMiderio
                     // Convert.ToInt32 then ToString drops leading zeros, so a Codigo of "0012"
                     // becomes "12". That normalised form is what gets matched against the
                     // authorised list, the folder keys and the reply. A non-numeric code throws
-                    // here and only reaches the log in the catch below.
+                    // here and the catch below answers error 1003.
                     _idconvenio = Convert.ToInt32(ClassManejadorXml.buscar_nodo("", _xmlstring, "Financiador", "Codigo")).ToString(); // --> Determina el numero del convenio
                     definir_directorios(_idconvenio, _nombreArchivo); // --> convenios y carpetas temporales
                     if (_idconvenio.Length > 3)
@@ -167,9 +167,14 @@ namespace ClienteMiderio
 
 
             }
-            catch (Exception exception1001)
+            catch (Exception exception1003)
             {
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + exception1001.ToString());
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + exception1003.ToString());
+                definir_directorios(_idconvenio, _nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                double timex6 = watch.ElapsedMilliseconds * 0.001;
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex6 + " segundos." + Environment.NewLine);
             }
         }
         public void tercer_paso_XmlValida()
@@ -300,7 +305,7 @@ namespace ClienteMiderio
             // HttpPost reports failures as a string starting with "ErrorHttpPost" (13 characters)
             // rather than throwing. The rest of the text after those 13 characters is the detail
             // shown to the user.
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + Environment.NewLine);
@@ -367,12 +372,13 @@ namespace ClienteMiderio
                 nodoCodigo.InnerText = _codigoPami; // ingresa el codigo de pami en node correspondiente
 
                 // The client marker added before sending is removed only if the reply echoes it
-                // back. The whole Terminal node goes, including one that came in the original
-                // file.
+                // back. The Terminal node goes with it only when the marker was all it held, so one
+                // that came in the original file keeps its data.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>")) // elimina la marca del cliente
                 {
                     XmlNode nodoTerminal = doc.SelectSingleNode(nodo_terminal_path);
-                    nodoTerminal.ParentNode.RemoveChild(nodoTerminal);
+                    nodoTerminal.RemoveChild(nodoTerminal.SelectSingleNode("Bandera"));
+                    if (!nodoTerminal.HasChildNodes) nodoTerminal.ParentNode.RemoveChild(nodoTerminal);
                 }
 
                 StringWriter stringWriter = new StringWriter();
@@ -405,7 +411,7 @@ namespace ClienteMiderio
             int h2;
             h2 = g - f;
 
-            String l = _xmlstringRta.Substring(f, h2);//codigo que informa que es voucher-ticket
+            String l = h2 < 0 ? "" : _xmlstringRta.Substring(f, h2);//codigo que informa que es voucher-ticket, vacio si no viene
 
             try
             {
@@ -541,9 +547,9 @@ namespace ClienteMiderio
         {
             // With adesfa "S", each agreement has its own subfolder named by its entry in
             // ClassSession.convenios. For example, agreement 12 mapped to "X" gives
-            // ...\MIDERIO\Valida\X\RTA\<nombre>.xml. If no key matches, these fields keep
-            // whatever value they already had.
-            if (ClassSession.adesfa == "S") // -> handle for validators
+            // ...\MIDERIO\Valida\X\RTA\<nombre>.xml. An agreement that is not authorised has no
+            // such folder and uses the shared ones.
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio)) // -> handle for validators
             {
                 foreach (KeyValuePair<int, string> entry in ClassSession.convenios) // -> validator name and number
                 {
@@ -572,9 +578,9 @@ namespace ClienteMiderio
 
                 // Otherwise a single shared folder set under Valida is used for every agreement.
                 pathIda = String.Format(@"{0}\IDA", this.pathDirProg);
-                pathRta = String.Format(@"{0}\RTA\" + nombre + ".xml", this.pathDirProg);
-                pathBkp = String.Format(@"{0}\BKP\" + nombre + "bkp.xml", this.pathDirProg);
-                pathOpf = String.Format(@"{0}\OPF\" + nombre + ".pdf", this.pathDirProg);
+                pathRta = String.Format(@"{0}\RTA\{1}.xml", this.pathDirProg, nombre);
+                pathBkp = String.Format(@"{0}\BKP\{1}bkp.xml", this.pathDirProg, nombre);
+                pathOpf = String.Format(@"{0}\OPF\{1}.pdf", this.pathDirProg, nombre);
 
             }
         }

@@ -174,7 +174,13 @@ namespace ClienteMiderio
             }
             catch (Exception e)
             {
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + e.ToString());
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + e.ToString());
+                definir_directorios(_idconvenio, _nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.borrar_xml(_fullpath);
+                var ts2 = watch.ElapsedMilliseconds * 0.001;
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
             }
         }
 
@@ -319,7 +325,7 @@ namespace ClienteMiderio
         {
             // The first 13 characters are the "ErrorHttpPost" marker and whatever follows is the
             // detail shown to the user.
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))
             {
                 //detectamos error de http
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
@@ -384,14 +390,15 @@ namespace ClienteMiderio
                 string path = ClassManejadorXml.buscar_ruta_nodo("", _xmlstringRta, "EncabezadoMensaje", "Terminal");
                 string pathMarca2 = ClassManejadorXml.buscar_ruta_nodo("", _xmlstringRta, "Terminal", "Bandera");
 
-                // Only answers that carry the Bandera "Cliente" mark have their Terminal node
-                // removed. Since Bandera sits under Terminal, this undoes both nodes added in
-                // cuarto_paso_XmlValida.
+                // Only answers that carry the Bandera "Cliente" mark are cleaned: the mark is
+                // removed, and the Terminal node too when the mark was all it held, which undoes
+                // what cuarto_paso_XmlValida added and keeps a Terminal of the claim's own.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>"))
                 {
                     XmlNode node2 = xmlDoc1.SelectSingleNode(path);
                     XmlNode node3 = xmlDoc1.SelectSingleNode(pathMarca2);
-                    node2.ParentNode.RemoveChild(node2);
+                    node3.ParentNode.RemoveChild(node3);
+                    if (!node2.HasChildNodes) node2.ParentNode.RemoveChild(node2);
                 }
 
 
@@ -424,11 +431,11 @@ namespace ClienteMiderio
         {
             // Reads the text between the first pair of CodAccion tags. For
             // "<CodAccion>290020</CodAccion>", posIni is the tag index plus 11 and the length is
-            // 6.
+            // 6. An answer without the tag gives an empty action.
             int posIni = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int posFin = _xmlstringRta.IndexOf("</CodAccion>");
             int expLen = posFin - posIni;
-            string accion = _xmlstringRta.Substring(posIni, expLen);
+            string accion = expLen < 0 ? "" : _xmlstringRta.Substring(posIni, expLen);
 
 
             try
@@ -579,13 +586,12 @@ namespace ClienteMiderio
 
         private void definir_directorios(string _idconvenio, string nombre)
         {
-            // When adesfa is "S", every output goes into a subfolder named after the convenio,
-            // looked up by its numeric key. Otherwise all convenios share the RTA, BKP and OPF
-            // folders under Valida.
-            if (ClassSession.adesfa == "S")
+            // When adesfa is "S", every output of an authorised convenio goes into a subfolder
+            // named after it, looked up by its numeric key. Otherwise, and for a convenio without
+            // a folder of its own, the RTA, BKP and OPF folders under Valida are shared.
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
-                // The three loops each set one path from the same matching key. If no key matches,
-                // the path fields are not assigned here.
+                // The three loops each set one path from the same matching key.
                 foreach (KeyValuePair<int, string> entry in ClassSession.convenios) { if (entry.Key.ToString() == _idconvenio) { pathOpf = pathDirProg + "\\" + entry.Value.ToString() + "\\OPF\\" + _nombreArchivo + ".pdf"; } }
                 foreach (KeyValuePair<int, string> entry in ClassSession.convenios) { if (entry.Key.ToString() == _idconvenio) { pathRta = pathDirProg + "\\" + entry.Value.ToString() + "\\RTA\\" + _nombreArchivo + ".xml"; } }
                 foreach (KeyValuePair<int, string> entry in ClassSession.convenios) { if (entry.Key.ToString() == _idconvenio) { pathBkp = pathDirProg + "\\" + entry.Value.ToString() + "\\BKP\\" + _nombreArchivo + "bkp.xml"; } }
@@ -593,9 +599,9 @@ namespace ClienteMiderio
             else
             {
                 pathIda = string.Format("{0}\\IDA", pathDirProg);   //no se usa
-                pathRta = string.Format("{0}\\RTA\\" + _nombreArchivo + ".xml", pathDirProg);
-                pathBkp = string.Format("{0}\\BKP\\" + _nombreArchivo + "bkp.xml", pathDirProg);
-                pathOpf = string.Format("{0}\\OPF\\" + _nombreArchivo + ".pdf", pathDirProg);
+                pathRta = string.Format("{0}\\RTA\\{1}.xml", pathDirProg, _nombreArchivo);
+                pathBkp = string.Format("{0}\\BKP\\{1}bkp.xml", pathDirProg, _nombreArchivo);
+                pathOpf = string.Format("{0}\\OPF\\{1}.pdf", pathDirProg, _nombreArchivo);
             }
         }
 

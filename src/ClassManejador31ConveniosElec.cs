@@ -66,8 +66,8 @@ namespace ClienteMiderio
                 _codigoPami = ClassManejadorXml.buscar_nodo("", _xmlstring, "Prestador", "Codigo");
                 string b = ClassManejadorXml.buscar_nodo("", _xmlstring, "Financiador", "Codigo");
                 // Convert.ToInt32 turns "007" into 7, so the id matches the integer keys in
-                // conveniosAut and convenios. A non-numeric code throws, and the catch below only
-                // logs it: no error reply is written and the input file is kept.
+                // conveniosAut and convenios. A non-numeric code throws, and the catch below
+                // answers error 1003.
                 _idconvenio = Convert.ToInt32(b).ToString();
 
                 // Paths must be set before any error branch below, because each of them writes to
@@ -92,9 +92,8 @@ namespace ClienteMiderio
 
                             _urlValidador = i.Value[5].ToString();
 
-                            // An agreement with no test URL writes an error reply and deletes the
-                            // input, yet the loop and the steps after it still run; a later step
-                            // may therefore report a second outcome for the same file.
+                            // An agreement with no test URL writes an error reply, deletes the
+                            // input and ends the flow here.
                             if (_urlValidador == "")
                             {
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1014) Convenio sin test" + System.Environment.NewLine);
@@ -151,7 +150,14 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + ex.ToString());
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + ex.ToString());
+                definir_directorios(_idconvenio, _nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.borrar_xml(_fullpath);
+
+                var t = watch.ElapsedMilliseconds * 0.001;
+                cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + t + " segundos." + System.Environment.NewLine);
             }
         }
 
@@ -236,10 +242,10 @@ namespace ClienteMiderio
 
         private void definir_directorios(string _idconvenio, string nombre)
         {
-            // With adesfa set to "S" each agreement gets its own subfolder named after its entry
-            // in convenios. If no entry matches, the paths keep their earlier values, and on the
-            // first file they stay null. pathIda is set only in the else branch.
-            if (ClassSession.adesfa == "S")
+            // With adesfa set to "S" each authorised agreement gets its own subfolder named after
+            // its entry in convenios; any other agreement uses the shared folders of the else
+            // branch. pathIda is set only in the else branch.
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
                 foreach (KeyValuePair<int, string> i in ClassSession.convenios)
                 {
@@ -268,9 +274,9 @@ namespace ClienteMiderio
             else
             {
                 pathIda = string.Format("{0}\\IDA", pathDirProg);
-                pathRta = string.Format(@"{0}\RTA\" + nombre + ".xml", pathDirProg);
-                pathBkp = string.Format(@"{0}\BKP\" + nombre + "bkp.xml", pathDirProg);
-                pathOpf = string.Format(@"{0}\OPF\" + nombre + ".pdf", pathDirProg);
+                pathRta = string.Format(@"{0}\RTA\{1}.xml", pathDirProg, nombre);
+                pathBkp = string.Format(@"{0}\BKP\{1}bkp.xml", pathDirProg, nombre);
+                pathOpf = string.Format(@"{0}\OPF\{1}.pdf", pathDirProg, nombre);
             }
         }
         
@@ -359,7 +365,7 @@ namespace ClienteMiderio
         public void primer_paso_rtaValida()
         {
             //Comprueba si el envio falló directamente
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + System.Environment.NewLine);
@@ -421,13 +427,14 @@ namespace ClienteMiderio
                 XmlNode abc = doc.SelectSingleNode(a1);
                 abc.InnerText = _codigoPami;
 
-                //borra el nodo terminal de la respuesta.
+                //borra la marca de la respuesta, y el nodo terminal si solo tenia la marca.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>") == true)
                 {
                     XmlNode t1 = doc.SelectSingleNode(a2);
                     XmlNode t2 = doc.SelectSingleNode(a3);
 
-                    t1.ParentNode.RemoveChild(t1);
+                    t2.ParentNode.RemoveChild(t2);
+                    if (!t1.HasChildNodes) t1.ParentNode.RemoveChild(t1);
                 }
 
                 StringWriter sw = new StringWriter();
@@ -457,12 +464,11 @@ namespace ClienteMiderio
         public void tercer_paso_rtaValida()
         {
             // IndexOf returns -1 when <CodAccion> is absent, so inicio becomes 10 and sub is
-            // negative; Substring then throws outside the try below and the reply is never shown
-            // or backed up.
+            // negative; such a reply gets an empty action and is still shown and backed up.
             int inicio = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int fin = _xmlstringRta.IndexOf("</CodAccion>");
             int sub = fin - inicio;
-            string codAccion = _xmlstringRta.Substring(inicio, sub);
+            string codAccion = sub < 0 ? "" : _xmlstringRta.Substring(inicio, sub);
 
             //si todo salio bien, guardar el pdf.
             try
@@ -495,12 +501,11 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
-                // A failed download or print still deletes the input file but does not write the
-                // backup or reach cuarto_paso_rtaValida, so the reply saved at pathRta is the only
-                // record left.
+                // A failed download or print still leads on to showing and backing up the reply.
                 ClassManejadorXml.borrar_xml(_fullpath);
                 ClassLogs.StgrabarError("Error al bajar pdf" + ex.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1008) Error al generar o descargar Voucher/Ticket." + System.Environment.NewLine);
+                cuarto_paso_rtaValida();
             }
         }
 

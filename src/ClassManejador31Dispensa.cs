@@ -69,6 +69,7 @@ namespace ClienteMiderio
             }
             catch (System.Exception)
             {
+                definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1030) Codigo Incorrecto de Dispensa." + System.Environment.NewLine + "Codigo detectado: " + _idconvenio + System.Environment.NewLine);
                 ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
@@ -199,7 +200,7 @@ namespace ClienteMiderio
 
         public void primer_paso_rtaValida()
         {
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")  //-----error httpPost---------
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))  //-----error httpPost---------
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + System.Environment.NewLine);
@@ -253,7 +254,8 @@ namespace ClienteMiderio
                 {
                     XmlNode nodo2 = doc.SelectSingleNode(valor);
                     XmlNode nodo3 = doc.SelectSingleNode(valor2);
-                    nodo2.ParentNode.RemoveChild(nodo2);
+                    nodo3.ParentNode.RemoveChild(nodo3);
+                    if (!nodo2.HasChildNodes) nodo2.ParentNode.RemoveChild(nodo2);
                 }
 
                 //guardar cambios a xml
@@ -282,7 +284,7 @@ namespace ClienteMiderio
             int codAccionStartIndex = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int CodAccionEndIndex = _xmlstringRta.IndexOf("</CodAccion>");
             int CodAccionLength = CodAccionEndIndex - codAccionStartIndex;
-            string result = _xmlstringRta.Substring(codAccionStartIndex, CodAccionLength);
+            string result = CodAccionLength < 0 ? "" : _xmlstringRta.Substring(codAccionStartIndex, CodAccionLength);
             try
             {
                 int codRtaGeneralStartIndex = _xmlstringRta.IndexOf("<CodRtaGeneral>") + "<CodRtaGeneral>".Length;
@@ -375,9 +377,9 @@ namespace ClienteMiderio
             }
         }
 
-        private void definir_directorios(string _idconvenio, string nombre)  //por convenio
+        private void definir_directorios(string _idconvenio, string nombre)  //por convenio autorizado
         {
-            if (ClassSession.adesfa == "S")
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
                 foreach (var item in ClassSession.convenios)
                 {
@@ -398,9 +400,9 @@ namespace ClienteMiderio
             else
             {
                 pathIda = string.Format(@"{0}\IDA", pathDirProg);
-                pathRta = string.Format(@"{0}\RTA" + @"\" + nombre + ".xml", pathDirProg);
-                pathBkp = string.Format(@"{0}\BKP" + @"\" + nombre + "bkp.xml", pathDirProg);
-                pathOpf = string.Format(@"{0}\OPF" + @"\" + nombre + ".pdf", pathDirProg);
+                pathRta = string.Format(@"{0}\RTA" + @"\{1}.xml", pathDirProg, nombre);
+                pathBkp = string.Format(@"{0}\BKP" + @"\{1}bkp.xml", pathDirProg, nombre);
+                pathOpf = string.Format(@"{0}\OPF" + @"\{1}.pdf", pathDirProg, nombre);
             }
         }
         private XmlDocument quitar_declaracion(XmlDocument doc)

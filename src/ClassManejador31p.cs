@@ -139,9 +139,13 @@ namespace ClienteMiderio
             }
             catch (Exception e)
             {
-                // All failures in this step are logged with the 1001 message, whatever their
-                // cause.
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + e.ToString());
+                // A failure in this step, such as a non-numeric Financiador code, answers 1003.
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + e.ToString());
+                definir_directorios(_idconvenio, _nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
+                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                double elap = watch.ElapsedMilliseconds * 0.001;
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + elap + " segundos." + System.Environment.NewLine);
             }
         }
 
@@ -278,9 +282,8 @@ namespace ClienteMiderio
 
         public void primer_paso_rtaValida()
         {
-            // The marker is 13 characters long. This comparison needs a response at least that
-            // long, and it runs outside any try block.
-            if (_xmlstringRtaOriginal.Substring(0, 13) == "ErrorHttpPost")
+            // The marker is 13 characters long; a shorter response is not taken for it.
+            if (_xmlstringRtaOriginal.StartsWith("ErrorHttpPost"))
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 // Substring(13) shows only the error detail that follows the marker.
@@ -338,13 +341,15 @@ namespace ClienteMiderio
 
                 String str;
 
-                // The Terminal element, with everything under it, is removed only when the server
-                // echoed the client marker. Otherwise the response is kept as received.
+                // The client marker is removed only when the server echoed it, and the Terminal
+                // element with it when the marker was all it held. Otherwise the response is kept
+                // as received.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>"))
                 {
                     XmlNode nodoPath2 = doc.SelectSingleNode(path2);
                     XmlNode nodoPath3 = doc.SelectSingleNode(path3);
-                    nodoPath2.ParentNode.RemoveChild(nodoPath2);
+                    nodoPath3.ParentNode.RemoveChild(nodoPath3);
+                    if (!nodoPath2.HasChildNodes) nodoPath2.ParentNode.RemoveChild(nodoPath2);
                 }
                 System.IO.StringWriter swriter = new System.IO.StringWriter();
                 XmlTextWriter xwriter = new System.Xml.XmlTextWriter(swriter);
@@ -370,12 +375,12 @@ namespace ClienteMiderio
 
         public void tercer_paso_rtaValida()
         {
-            // This parsing is outside the try. A response without CodAccion gives a bad start
-            // index and throws to the caller.
+            // This parsing is outside the try. A response without CodAccion gives a negative
+            // length and an empty action code.
             int startIndex = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int j = _xmlstringRta.IndexOf("</CodAccion>");
             int longitud = j - startIndex;
-            String _codaccion = _xmlstringRta.Substring(startIndex, longitud);
+            String _codaccion = longitud < 0 ? "" : _xmlstringRta.Substring(startIndex, longitud);
 
             try
             {
@@ -400,14 +405,15 @@ namespace ClienteMiderio
                         }
                     }
                 }
-                // If the download or printing fails, this call is skipped. No backup is written
-                // and the source file is not deleted.
                 cuarto_paso_rtaValida();
             }
             catch (Exception e)
             {
                 ClassLogs.StgrabarError("Error al bajar pdf" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1008) Error al generar o descargar Voucher/Ticket." + System.Environment.NewLine);
+                // A failed download or print still leads on to showing and backing up the
+                // response, which deletes the source file so it is not sent again.
+                cuarto_paso_rtaValida();
             }
         }
 
@@ -483,14 +489,13 @@ namespace ClienteMiderio
         }
 
         /// <summary>
-        /// With adesfa "S", files go under a subfolder named after the agreement in
-        /// ClassSession.convenios. If no key matches, the paths keep their earlier values, which
-        /// are null on a new instance. Otherwise flat RTA, BKP and OPF folders under pathDirProg
-        /// are used.
+        /// With adesfa "S", files of an authorised agreement go under a subfolder named after it
+        /// in ClassSession.convenios. Otherwise, and for an agreement without a folder of its own,
+        /// flat RTA, BKP and OPF folders under pathDirProg are used.
         /// </summary>
         private void definir_directorios(string _idconvenio, string nombre)
         {
-            if (ClassSession.adesfa == "S")
+            if (ClassSession.adesfa == "S" && ClassManejadorXml.comprobar_convenio(_idconvenio))
             {
                 foreach (KeyValuePair<int, string> con in ClassSession.convenios)
                 {
@@ -519,9 +524,9 @@ namespace ClienteMiderio
             {
                 pathIda = String.Format(@"{0}\IDA", pathDirProg);
                 // Only this branch sets pathIda.
-                pathRta = String.Format(@"{0}\RTA\" + nombre + ".xml", pathDirProg);
-                pathBkp = String.Format(@"{0}\BKP\" + nombre + "bkp.xml", pathDirProg);
-                 pathOpf = String.Format(@"{0}\OPF\" + nombre + ".pdf", pathDirProg);
+                pathRta = String.Format(@"{0}\RTA\{1}.xml", pathDirProg, nombre);
+                pathBkp = String.Format(@"{0}\BKP\{1}bkp.xml", pathDirProg, nombre);
+                 pathOpf = String.Format(@"{0}\OPF\{1}.pdf", pathDirProg, nombre);
             }
         }
 

@@ -143,10 +143,10 @@ namespace ClienteMiderio
         /// </summary>
         public static void install(string cuit, string codpami, string ip, string fecha, string version, string token)
         {
+            MySqlConnection c = new MySqlConnection(conectar());
             try
             {
                 string q = "INSERT INTO install (cuit,cod_pami,ip,fecha, version,token)VALUES(@cuit,@codpami,@ip,@fecha,@version,@token)";
-                MySqlConnection c = new MySqlConnection(conectar());
                 MySqlCommand sp = new MySqlCommand(q, c);
                 sp.Parameters.AddWithValue("@cuit", cuit);
                 sp.Parameters.AddWithValue("@codpami", codpami);
@@ -162,6 +162,7 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
+                c.Close();
                 // Failures are shown to the user and logged, not rethrown, so the caller continues
                 // as if the write had succeeded.
                 MessageBox.Show("Ocurrio un inconveniente al actualizar la base de datos.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -187,8 +188,8 @@ namespace ClienteMiderio
                 {
                     s.Read();
                     ClassSession.clave_pami_miderio = s["clave_pami_miderio"].ToString();
-                    c.Close();
                 }
+                c.Close();
 
             }
             catch (Exception ex)
@@ -201,12 +202,12 @@ namespace ClienteMiderio
         }
         public static void grabar_clave_software(string cod_farma, string cuit, string codpami, string clave_pami_miderio)
         {
+            MySqlConnection c = new MySqlConnection(conectar());
             try
             {
                 // REPLACE deletes and reinserts any row with the same unique key, so a saved key
                 // overwrites the previous one instead of adding a second.
                 string q = "REPLACE INTO miderio_farmacia_claves (cod_farma,cuit,cod_pami,clave_pami_miderio,handler)VALUES(@cod_farma,@cuit,@codpami,@clave_pami_miderio,'ClienteMiderio')";
-                MySqlConnection c = new MySqlConnection(conectar());
                 MySqlCommand sp = new MySqlCommand(q, c);
                 sp.Parameters.AddWithValue("@cod_farma", cod_farma);
                 sp.Parameters.AddWithValue("@cuit", cuit);
@@ -220,19 +221,20 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
+                c.Close();
                 MessageBox.Show("Ocurrio un inconveniente al registrar la Clave de software", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 ClassLogs.StgrabarError("Error al grabar clave software: " + ex.Message);
             }
         }
         public static void pulso(string cuit, string codpami, string fecha, string version, string token)
         {
+            MySqlConnection c = new MySqlConnection(conectar());
             try
             {
 
                 // Only the row with the same token is touched; if the token does not match, no row
                 // changes and no error is raised.
                 string q = "UPDATE install SET fecha = @fecha , version = @version where cod_pami = @codpami and cuit = @cuit and token = @token";
-                MySqlConnection c = new MySqlConnection(conectar());
                 MySqlCommand sp = new MySqlCommand(q, c);
                 sp.Parameters.AddWithValue("@fecha", fecha);
                 sp.Parameters.AddWithValue("@version", version);
@@ -246,6 +248,7 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
+                c.Close();
                 MessageBox.Show("Ocurrio un inconveniente al actualizar la base de datos.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 ClassLogs.StgrabarError("Error al grabar instalacion: " + ex.Message);
             }
@@ -259,6 +262,7 @@ namespace ClienteMiderio
             sp.Parameters.AddWithValue("@cuit", cuit);
             sp.Parameters.AddWithValue("@version", version);
             sp.CommandTimeout = 60;
+            MySqlConnection c1 = null;
             try
             {
                 c.Open();
@@ -270,7 +274,7 @@ namespace ClienteMiderio
                 if (count == 0)
                 {
                     string q1 = "UPDATE install SET version = @version where cod_pami = @codPami and cuit = @cuit ;";
-                    MySqlConnection c1 = new MySqlConnection(conectar());
+                    c1 = new MySqlConnection(conectar());
                     MySqlCommand sp1 = new MySqlCommand(q1, c1);
                     sp1.Parameters.AddWithValue("@version", version);
                     sp1.Parameters.AddWithValue("@codPami", codPami);
@@ -286,6 +290,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("Error al comprobar version " + ex.ToString());
                 ClassLogs.StgrabarError("Error comprobar version " + ex.Message);
                 c.Close();
+                if (c1 != null) c1.Close();
 
             }
         }
@@ -322,10 +327,10 @@ namespace ClienteMiderio
         /// </summary>
         public static void grabar_log(string cuit, string codpami, string desc)
         {
+            MySqlConnection c = new MySqlConnection(conectar());
             try
             {
                 string q = "INSERT INTO cliente_log (cuit,cod_pami,descr) VALUES (@cuit,@codpami,@desc)";
-                MySqlConnection c = new MySqlConnection(conectar());
                 MySqlCommand sp = new MySqlCommand(q, c);
                 sp.Parameters.AddWithValue("@cuit", cuit);
                 sp.Parameters.AddWithValue("@codpami", codpami);
@@ -337,6 +342,7 @@ namespace ClienteMiderio
             }
             catch (Exception ex)
             {
+                c.Close();
                 MessageBox.Show("Ocurrio un inconveniente al actualizar la base de datos.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 ClassLogs.StgrabarError("Error al grabar log: " + ex.Message);
             }

@@ -314,10 +314,9 @@ namespace ClienteMiderio
                         else if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
                         {
                             string aux = "/" + reader.Name;
-                            // Unlike the outer loop, this removes every occurrence of the name. A
-                            // nested element whose name repeats an ancestor's name removes both
-                            // from the path.
-                            retiro = retiro.Replace(aux, "");
+                            // As in the outer loop, only the last occurrence is removed, so an
+                            // ancestor whose name starts with or repeats this one stays.
+                            retiro = ReplaceLastOccurrence(retiro, aux, "");
 
                         }
 
@@ -355,11 +354,14 @@ namespace ClienteMiderio
             doc.XmlResolver = null;
             doc.LoadXml(Text);
             // The built path selects every DetalleReceta with the same ancestry, so each item gets
-            // a line of its own.
-            XmlNodeList detalleReceta = doc.SelectNodes(ruta_DetalleReceta);
-            foreach (XmlNode node in detalleReceta)
+            // a line of its own. An empty path means the prescription has no items to list.
+            if (ruta_DetalleReceta != "")
             {
-                retorno += "-Items: " + node.InnerText + Environment.NewLine;
+                XmlNodeList detalleReceta = doc.SelectNodes(ruta_DetalleReceta);
+                foreach (XmlNode node in detalleReceta)
+                {
+                    retorno += "-Items: " + node.InnerText + Environment.NewLine;
+                }
             }
             retorno += Environment.NewLine;
             return retorno;

@@ -66,9 +66,9 @@ namespace ClienteMiderio
                 if (this.dispensa == true)
                 {
                     // Convert.ToInt32 drops leading zeros and throws on non-numeric text; the
-                    // outer catch logs that throw. Example: "00555123" becomes "555123". The "555"
-                    // prefix is then removed, leaving "123", and that value is written back into
-                    // the request.
+                    // outer catch answers that throw with error 1003. Example: "00555123" becomes
+                    // "555123". The "555" prefix is then removed, leaving "123", and that value is
+                    // written back into the request.
                     this.idconv = Convert.ToInt32(this.buscar_nodo("", this.xml_string, "Financiador", "Codigo")).ToString();
 
                     if (idconv.Length > 3)
@@ -142,7 +142,7 @@ namespace ClienteMiderio
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-Modo Test" + Environment.NewLine);
                                 this.urlvalidador = convenio.Value[5].ToString();
                                 // An empty test URL means the agreement has no test endpoint. An
-                                // error reply with code 1014 is written at that point.
+                                // error reply with code 1014 is written and the flow ends there.
                                 if (urlvalidador == "")
                                 {
                                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + this.idconv);
@@ -151,6 +151,7 @@ namespace ClienteMiderio
                                     this.generar_xlm_error(" - (Error:1014) Convenio sin test");
                                     double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
+                                    return;
                                 }
                             }
                             else
@@ -211,7 +212,12 @@ namespace ClienteMiderio
             }
             catch (Exception e)
             {
-                ClassLogs.StgrabarError("-(Error:1001) Convenio no Autorizado, " + e.ToString());
+                ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + e.ToString());
+                this.definir_directorios(this.idconv, this.nombreArchivo);
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
+                this.generar_xlm_error("-(Error:1003) Error al procesar el Xml antes de envio.");
+                double tiempo_total = watch.ElapsedMilliseconds * 0.001;
+                cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
         }
 
@@ -455,8 +461,9 @@ namespace ClienteMiderio
                     XmlNode node2 = doc.SelectSingleNode(ruta_terminal);
                     XmlNode node3 = doc.SelectSingleNode(ruta_bandera);
 
-                    // remueve terminal con bandera cliente de respuesta
-                    node2.ParentNode.RemoveChild(node2);
+                    // remueve la bandera cliente de respuesta, y terminal si solo tenia la bandera
+                    node3.ParentNode.RemoveChild(node3);
+                    if (!node2.HasChildNodes) node2.ParentNode.RemoveChild(node2);
                 }
 
                 // guarda como xml la respuesta
@@ -464,9 +471,7 @@ namespace ClienteMiderio
                 XmlTextWriter xw = new XmlTextWriter(sw);
                 doc.WriteTo(xw);
                 string xmlString = sw.ToString();
-                // The reply file is written to pathRta as set by definir_directorios. That method
-                // must have found the agreement, or the path stays unset and the save throws into
-                // the catch below.
+                // The reply file is written to pathRta as set by definir_directorios.
                 doc.Save(this.pathRta);
 
                 this.respuesta = xmlString;
@@ -491,7 +496,7 @@ namespace ClienteMiderio
             var inicio = this.respuesta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             var fin = this.respuesta.IndexOf("</CodAccion>");
             var longitud = fin - inicio;
-            var accion = this.respuesta.Substring(inicio, longitud);
+            var accion = longitud < 0 ? "" : this.respuesta.Substring(inicio, longitud);
 
             // datos para guardar el ticket
             try
@@ -712,9 +717,9 @@ namespace ClienteMiderio
         private void definir_directorios(string idconv, string nombre)
         {
             // With adesfa "S" each agreement has its own subfolder, named by the value in
-            // ClassSession.convenios whose key matches idconv. If nothing matches, the paths keep
-            // their previous values. If several keys match, the last one wins.
-            if (ClassSession.adesfa == "S")
+            // ClassSession.convenios whose key matches idconv, when it is authorised; any other
+            // agreement uses the shared folders. If several keys match, the last one wins.
+            if (ClassSession.adesfa == "S" && this.comprobar_convenio(idconv))
             {
                 foreach (KeyValuePair<int, string> convenio in ClassSession.convenios)
                 {
@@ -743,9 +748,9 @@ namespace ClienteMiderio
                 // Without adesfa the folders are shared and sit directly under Valida. Example:
                 // with nombre "receta1", Rta is written to ...\MIDERIO\Valida\RTA\receta1.xml.
                 this.pathIda = string.Format(@"{0}\IDA", this.pathDirProg);
-                this.pathRta = string.Format(@"{0}\RTA\" + nombre + ".xml", this.pathDirProg);
-                this.pathBkp = string.Format(@"{0}\BKP\" + nombre + "bkp.xml", this.pathDirProg);
-                this.pathOpf = string.Format(@"{0}\OPF\" + nombre + ".pdf", this.pathDirProg);
+                this.pathRta = string.Format(@"{0}\RTA\{1}.xml", this.pathDirProg, nombre);
+                this.pathBkp = string.Format(@"{0}\BKP\{1}bkp.xml", this.pathDirProg, nombre);
+                this.pathOpf = string.Format(@"{0}\OPF\{1}.pdf", this.pathDirProg, nombre);
             }
         }
 
@@ -931,7 +936,7 @@ namespace ClienteMiderio
                         if (reader.NodeType == XmlNodeType.EndElement)
                         {
                             string nodoviejo = "/" + reader.Name;
-                            nodo = nodo.Replace(nodoviejo, "");
+                            nodo = this.ReplaceLastOccurrence(nodo, nodoviejo, "");
                         }
                     }
                 }

@@ -83,7 +83,7 @@ namespace ClienteMiderio
                     {
                         // Removes the folder and its separator to leave only the file name.
                         string nombrecillo = currentFile.Substring(fullpath.Length + 1);
-                        print = string.Format(Environment.NewLine + "Nuevo archivo Detectado... " + nombrecillo);
+                        print = string.Format("{0}Nuevo archivo Detectado... {1}", Environment.NewLine, nombrecillo);
                         Frm_Main.Frm_Observador.escribir(print);
                         dtXml(nombrecillo.ToString(), currentFile.ToString(), opcion);
 

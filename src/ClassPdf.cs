@@ -62,17 +62,21 @@ namespace ClienteMiderio
 
             Paragraph saltoDeLinea1 = new Paragraph("                                                       ");
 
-            // FileMode.Create overwrites any existing file at path.
-            PdfWriter.GetInstance(doc, new FileStream(path, FileMode.Create));
-            doc.Open();
-            crear_codigos(doc, _standardFont, saltoDeLinea1,xml);
-            crear_cabezera(doc, _standardFont, saltoDeLinea1);
-            crear_datos_caratula(doc, _standardFont, saltoDeLinea1,xml);
-            crear_especiales(doc, _standardFont, saltoDeLinea1,xml);           
-            crear_medicamentos(doc, _standardFont, saltoDeLinea1,xml);
-            crear_footer(doc, _standardFont, saltoDeLinea1);
+            // FileMode.Create overwrites any existing file at path. The stream is released even
+            // when a step throws, so a partial file is not left locked.
+            using (FileStream salida = new FileStream(path, FileMode.Create))
+            {
+                PdfWriter.GetInstance(doc, salida);
+                doc.Open();
+                crear_codigos(doc, _standardFont, saltoDeLinea1,xml);
+                crear_cabezera(doc, _standardFont, saltoDeLinea1);
+                crear_datos_caratula(doc, _standardFont, saltoDeLinea1,xml);
+                crear_especiales(doc, _standardFont, saltoDeLinea1,xml);           
+                crear_medicamentos(doc, _standardFont, saltoDeLinea1,xml);
+                crear_footer(doc, _standardFont, saltoDeLinea1);
 
-            doc.Close();
+                doc.Close();
+            }
         }
 
         public void crear_codigos(Document doc, iTextSharp.text.Font _standardFont, Paragraph saltoDeLinea1,string xml)
@@ -712,13 +716,14 @@ namespace ClienteMiderio
 
         /// <summary>
         /// Drops digits instead of rounding, toward zero. For example, 12.349 with 2 digits gives
-        /// 12.34, and -1.239 gives -1.23. The float is widened to double first, so a value like
-        /// 0.29f can come out as 0.28.
+        /// 12.34, and -1.239 gives -1.23. The float is cut as it prints, through decimal, so 0.29f
+        /// stays 0.29.
         /// </summary>
         public double Truncate(float value, int digits)
         {
             double mult = Math.Pow(10.0, digits);
-            double result = Math.Truncate(mult * value) / mult;
+            decimal impreso = decimal.Parse(value.ToString("R", CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture);
+            double result = (double)(Math.Truncate((decimal)mult * impreso) / (decimal)mult);
             return result;
         }
 
@@ -752,9 +757,8 @@ namespace ClienteMiderio
                 {
                     if (reader.Name == nombreNodo)
                     {
-                        // From here on, nombreNodo holds the child name. After the inner break the
-                        // outer loop keeps reading, so each later element with that name also
-                        // appends its text to resultado.
+                        // From here on, nombreNodo holds the child name. The reader is closed at
+                        // the first match, so a later element with that name is not read.
                         nombreNodo = nodoHijo;
                         while (reader.Read())
                         {
@@ -768,6 +772,7 @@ namespace ClienteMiderio
                                     // nested element, it is not the element's content.
                                     reader.Read();
                                     resultado += reader.Value;
+                                    reader.Close();
                                     break;
                                 }
                             }

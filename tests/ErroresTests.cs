@@ -19,6 +19,12 @@ namespace ClienteMiderio.Tests
                 p.Dejar("convenio31.xml", "nodetectado.xml", "IDA", "<Codigo>100</Codigo>", "<Codigo>700</Codigo>");
                 p.Dejar("convenio20.xml", "art20.xml", "IDA", "<Codigo>200</Codigo>", "<Codigo>444123</Codigo>");
                 p.Dejar("convenio31.xml", "credencial.xml", "IDA", "150123456700", "999", "1111111", "1234567");
+                // A code that is not a number: each handler answers 1003 itself.
+                p.Dejar("convenio31.xml", "letras31.xml", "IDA", "<Codigo>100</Codigo>", "<Codigo>ABC</Codigo>");
+                p.Dejar("convenio20A.xml", "letras20a.xml", "IDA", "<Nombre>300</Nombre>", "<Nombre>OSANTERIOR</Nombre>");
+                p.Dejar("pami20.xml", "letrasp20.xml", "IDA", "MIDERIO-PAMI", "DESCONOCIDA");
+                foreach (string pedido in new[] { "pami_nrobenef", "pami_elec", "pami_autorizar" })
+                    p.Dejar(pedido + ".xml", "letras_" + pedido + ".xml", "IDA", "<Codigo>500807</Codigo>", "<Codigo>PAMI</Codigo>");
 
                 p.Ingresar();
 
@@ -32,6 +38,10 @@ namespace ClienteMiderio.Tests
                 Assert.False(p.Existe(@"OPF\credencial.pdf"));
                 Assert.Contains("Errores:" + Environment.NewLine + "-Credencial inexistente: 999" + Environment.NewLine + "-Producto inexistente, troquel 1234567", p.Observador);
                 foreach (string nombre in new[] { "otrocodigo", "nodetectado", "credencial" }) Assert.False(p.Existe(@"IDA\" + nombre + ".xml"));
+                foreach (string nombre in new[] { "letras31", "letras20a", "letrasp20", "letras_pami_nrobenef", "letras_pami_elec", "letras_pami_autorizar" })
+                    Assert.Contains("(Error:1003) Error al procesar el Xml antes de envio.", p.Rta(nombre));
+                Assert.Contains("-(Error:1003) Error al procesar el Xml antes del envio.", p.Observador);
+                foreach (string nombre in new[] { "letras31", "letrasp20", "letras_pami_elec" }) Assert.False(p.Existe(@"IDA\" + nombre + ".xml"));
             }
         }
 
@@ -67,6 +77,15 @@ namespace ClienteMiderio.Tests
                 Assert.Contains("(Error:1014) Convenio sin test", p.Rta("sintest"));
                 Assert.Contains("(Error:1014) Convenio sin test", p.Bkp("sintest"));
                 Assert.False(p.Existe(@"IDA\sintest.xml"));
+
+                // Every other handler also ends its flow at 1014 instead of posting to no URL.
+                foreach (List<string> convenio in ClassSession.conveniosAut.Values) convenio[5] = "";
+                ClassObservador observador = new ClassObservador(p.Main);
+                foreach (string pedido in new[] { "pami_nrobenef", "pami_elec", "pami_autorizar", "pami20", "convenio20", "convenio20A" })
+                {
+                    observador.deteccionVal(pedido + ".xml", p.Dejar(pedido + ".xml", pedido + ".xml", "OPF"));
+                    Assert.Contains("(Error:1014) Convenio sin test", p.Rta(pedido));
+                }
             }
         }
     }

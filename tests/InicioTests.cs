@@ -98,6 +98,13 @@ namespace ClienteMiderio.Tests
                 Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("porconvenio", @"\OSPRUEBA31"));
                 Assert.True(p.Existe(@"OSPRUEBA31\OPF\porconvenio.pdf"));
                 Assert.False(p.Existe(@"RTA\porconvenio.xml"));
+
+                // An agreement without a folder of its own is answered in the shared one.
+                p.Dejar("pami_autorizar.xml", "sinfolder.xml", @"OSPRUEBA31\IDA", "<Codigo>500807</Codigo>", "<Codigo>700</Codigo>");
+                p.Dejar("pami_elec.xml", "sinfolderelec.xml", @"OSPRUEBA31\IDA", "<Codigo>500807</Codigo>", "<Codigo>700</Codigo>");
+                Assert.True(Programa.Esperar(() => p.Existe(@"RTA\sinfolder.xml") && p.Existe(@"RTA\sinfolderelec.xml")));
+                Assert.Contains("(Error:1012) Convenio no Detectado", p.Rta("sinfolder"));
+                Assert.Contains("(Error:1001) Convenio no Autorizado", p.Rta("sinfolderelec"));
             }
         }
 

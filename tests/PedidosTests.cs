@@ -24,6 +24,7 @@ namespace ClienteMiderio.Tests
             {
                 ClassSession.imprimir = "S";
                 p.Dejar("convenio31.xml", "c31.xml");
+                p.Dejar("convenio31.xml", "sinaccion.xml", "IDA", "<CodAccion>290020</CodAccion>", "");
 
                 p.Ingresar();
 
@@ -37,6 +38,8 @@ namespace ClienteMiderio.Tests
                 Assert.Contains("-Convenio : OSPRUEBA31", p.Observador);
                 Assert.Contains("-Resultado: APROBADA", p.Observador);
                 Assert.True(Programa.Esperar(() => Directory.Exists(p.Impresos) && Directory.GetFiles(p.Impresos, "*c31.pdf").Any()));
+                Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("sinaccion"));
+                Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Bkp("sinaccion"));
             }
         }
 
@@ -62,6 +65,7 @@ namespace ClienteMiderio.Tests
             {
                 p.Dejar("dispensa31.xml", "disp.xml");
                 p.Dejar("dispensa31.xml", "sinprefijo.xml", "IDA", "<Codigo>555800</Codigo>", "<Codigo>800</Codigo>");
+                p.Dejar("dispensa31.xml", "letras.xml", "IDA", "<Codigo>555800</Codigo>", "<Codigo>X800</Codigo>");
 
                 p.Ingresar();
 
@@ -69,6 +73,8 @@ namespace ClienteMiderio.Tests
                 Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("disp"));
                 Assert.True(EsPdf(p.Valida + @"\OPF\disp.pdf"));
                 Assert.Contains("(Error:1030)", p.Rta("sinprefijo"));
+                Assert.Contains("(Error:1030)", p.Rta("letras"));
+                Assert.False(p.Existe(@"IDA\letras.xml"));
             }
         }
 
@@ -78,12 +84,15 @@ namespace ClienteMiderio.Tests
             using (Programa p = new Programa())
             {
                 p.Dejar("convenio20.xml", "c20.xml");
+                p.Dejar("convenio20.xml", "sinaccion20.xml", "IDA", "<CodAccion>290020</CodAccion>", "");
 
                 p.Ingresar();
 
                 Assert.Contains("-20" + Environment.NewLine, p.Observador);
                 Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("c20"));
                 Assert.True(EsPdf(p.Valida + @"\OPF\c20.pdf"));
+                Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("sinaccion20"));
+                Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Bkp("sinaccion20"));
             }
         }
 
@@ -108,12 +117,15 @@ namespace ClienteMiderio.Tests
             using (Programa p = new Programa())
             {
                 p.Dejar("pami20.xml", "p20.xml");
+                p.Dejar("pami20.xml", "terminal.xml", "IDA", "<Prestador>", "<Terminal><Tipo>PC</Tipo><Numero>7</Numero></Terminal><Prestador>");
 
                 p.Ingresar();
 
                 Assert.Contains("<Nombre>500807</Nombre>", p.Bkp("p20").Split(new[] { "-------------RESPUESTA" }, StringSplitOptions.None)[0]);
                 Assert.Contains("<Nombre>MIDERIO-PAMI</Nombre>", p.Rta("p20"));
                 Assert.True(EsPdf(p.Valida + @"\OPF\p20.pdf"));
+                Assert.Equal("7", ClassManejadorXml.buscar_nodo("", p.Rta("terminal"), "Terminal", "Numero"));
+                Assert.DoesNotContain("<Bandera>", p.Rta("terminal"));
                 Assert.Contains("ENVIO Y RESPUESTA DE VALIDACION PAMI 2.0A", File.ReadAllText(p.Datos + "/MIDERIO/Logs/Actividades.log"));
                 Assert.True(Convert.ToInt64(Bd.Escalar("SELECT count(*) FROM cliente_log WHERE cuit = @p0 AND descr = 'ENVIO Y RESPUESTA DE VALIDACION PAMI 2.0A' AND fecha > now() - INTERVAL 1 MINUTE", Programa.Cuit)) > 0);
             }
@@ -166,6 +178,13 @@ namespace ClienteMiderio.Tests
 
                 Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("aut"));
                 Assert.True(EsPdf(p.Valida + @"\OPF\aut.pdf"));
+
+                // Without the OPF folder the voucher cannot be saved; the answer is still backed up.
+                Directory.Delete((p.Valida + @"\OPF").Replace('\\', '/'), true);
+                p.Dejar("pami_autorizar.xml", "sinopf.xml");
+                Assert.True(Programa.Esperar(() => p.Existe(@"BKP\sinopfbkp.xml") && !p.Existe(@"IDA\sinopf.xml")));
+                Assert.Contains("<CodRtaGeneral>0</CodRtaGeneral>", p.Rta("sinopf"));
+                Assert.Contains("-(Error:1008)", p.Observador);
             }
         }
 

@@ -55,6 +55,8 @@ namespace ClienteMiderio.Tests
 
             Assert.Equal("-Receta Numero: 9\r\n-Prescriptor Nro: 44\r\n-Fecha Receta: 05/12/2019\r\n-Nro Formulario: 7\r\n-Items: uno\r\n-Items: dos\r\n\r\n".Replace("\r\n", Environment.NewLine),
                 ClassManejadorXml.getRecetas(receta));
+            Assert.Equal("-Receta Numero: 9\r\n-Prescriptor Nro: 44\r\n-Fecha Receta: 05/12/2019\r\n-Nro Formulario: 7\r\n\r\n".Replace("\r\n", Environment.NewLine),
+                ClassManejadorXml.getRecetas(receta.Replace("<DetalleReceta>uno</DetalleReceta><DetalleReceta>dos</DetalleReceta>", "")));
         }
 
         [Fact]
@@ -72,6 +74,11 @@ namespace ClienteMiderio.Tests
             Assert.Contains("($ 137.62)", contenido);
             Assert.Contains("($ 167.62)", contenido);
             Assert.Contains("(777)", contenido);
+
+            // A 2.0 voucher names the validator, whatever other Nombre elements follow it.
+            string pdf20 = pdf.Replace(".pdf", "20.pdf");
+            new ClassPdf(xml.Replace("<Financiador>", "<Prescriptor><Nombre>LUIS</Nombre></Prescriptor><Beneficiario><Nombre>ANA</Nombre></Beneficiario><Financiador>"), "r", pdf20, "OSPRUEBA31", false).crear_boucher();
+            Assert.Contains("(OSPRUEBA31)", Encoding.GetEncoding(1252).GetString(new PdfReader(pdf20).GetPageContent(1)));
         }
 
         [Fact]
