@@ -68,7 +68,7 @@ namespace ClienteMiderio
                            if (_urlValidador=="")
                            {  ClassManejadorBD.grabar_log(ClassSession.cuit,ClassSession.cod_pami,"Convenio sin test por el momento . Nro Convenio: "+_idconvenio);
                               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1014) Convenio sin test" + Environment.NewLine);//escribimos en consola
-                              ClassManejadorXml.generar_xlm_error(pathRta,pathBkp,_xmlstring,"", " - (Error:1014) Convenio sin test");//escribimos error en xlms
+                              ClassManejadorXml.generar_xml_error(pathRta,pathBkp,_xmlstring,"", " - (Error:1014) Convenio sin test");//escribimos error en xmls
                               double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);
                               return;
@@ -108,7 +108,7 @@ namespace ClienteMiderio
                 else
                 {ClassManejadorBD.grabar_log(ClassSession.cuit,ClassSession.cod_pami,"Receta no enviada, Convenio no Autorizado.Nro Convenio: "+_idconvenio);//grabamos error registrado en tablareceta_errores
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta,pathBkp,_xmlstring,"", "(Error:1001) Convenio no Autorizado");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta,pathBkp,_xmlstring,"", "(Error:1001) Convenio no Autorizado");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
                  }      
@@ -117,7 +117,7 @@ namespace ClienteMiderio
             { ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, "+ex.ToString());
                 definir_directorios(_idconvenio,_nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
             } 
@@ -131,7 +131,7 @@ namespace ClienteMiderio
                 if (ClassSession.clave_pami_miderio=="")
                 {
                    cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1020) Error al utilizar el nuevo servicio de consulta de recetas por Nro de Beneficiario" + Environment.NewLine + "-Falta asignar Nro de Codigo Pami web generado por FarmaPami.");//escribimos en consola
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1020) Falta asignar nro de Codigo Pami web generado por farmapami");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1020) Falta asignar nro de Codigo Pami web generado por farmapami");
                     ClassManejadorXml.borrar_xml(_fullpath);
                     double duracion1 = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion1 + " segundos." + Environment.NewLine);//escribimos tiempos
@@ -148,7 +148,7 @@ namespace ClienteMiderio
                 {                
                     ClassManejadorBD.grabar_log(ClassSession.cuit,ClassSession.cod_pami,"Receta no enviada, Codigo Incorrecto, Codigo pami ("+_codigoPami+") diferente a la farmacia en sesión("+ClassSession.cod_pami+").");//grabamos error registrado en tablareceta_errores
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + Environment.NewLine + "Codigo detectado: "+_codigoPami + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta,pathBkp,_xmlstring,"", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta,pathBkp,_xmlstring,"", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 // A mismatching code also deletes the input file, so it is not picked up again.
                 ClassManejadorXml.borrar_xml(_fullpath);
@@ -194,7 +194,7 @@ namespace ClienteMiderio
             catch (Exception ex)
             { ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + ex.Message);
               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
             }
@@ -221,7 +221,7 @@ namespace ClienteMiderio
               catch (Exception ex)
             { ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + ex.Message); 
               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
             } 
@@ -239,7 +239,7 @@ namespace ClienteMiderio
             catch (Exception ex)
             { ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + ex.Message.ToString()); 
               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
             }              
@@ -253,7 +253,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + Environment.NewLine);
                 //grabamos error en xml
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);
                 
@@ -276,7 +276,7 @@ namespace ClienteMiderio
                 }
                 catch(Exception ex ){ ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + ex.Message + Environment.NewLine);
                  cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + Environment.NewLine);//escribimos en consola
-                 ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");//escribimos error en xlms
+                 ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");//escribimos error en xmls
                  double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                  cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos            
                 }           
@@ -318,7 +318,7 @@ namespace ClienteMiderio
             catch (Exception ex)
             { ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + ex.Message + Environment.NewLine);
              cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");//escribimos error en xmls
                 double duracion = watch.ElapsedMilliseconds * 0.001; //guardamos duracion total
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + duracion + " segundos." + Environment.NewLine);//escribimos tiempos
             }       
@@ -365,7 +365,7 @@ namespace ClienteMiderio
             catch (Exception ex)
             { ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + ex.Message + Environment.NewLine);
               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");//escribimos error en xmls
             } 
         }
         public void cuarto_paso_rtaValida()
@@ -425,7 +425,7 @@ namespace ClienteMiderio
              catch(Exception ex)
             { ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. "+ex.Message+Environment.NewLine);
               cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + Environment.NewLine);//escribimos en consola
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");//escribimos error en xlms
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");//escribimos error en xmls
             } 
         }
 

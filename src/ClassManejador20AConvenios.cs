@@ -110,7 +110,7 @@ namespace ClienteMiderio
                             {
                                 ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + _idconvenio);
                                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1014) Convenio sin test" + Environment.NewLine);
-                                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, this._xmlstring, "", " -(Error:1014) Convenio sin test");
+                                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, this._xmlstring, "", " -(Error:1014) Convenio sin test");
                                 // Milliseconds to seconds, for example 1520 ms gives 1.52.
                                 double tt = watch.ElapsedMilliseconds * 0.001;
                                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
@@ -153,7 +153,7 @@ namespace ClienteMiderio
 
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + 
                         "-(Error:1001) Convenio no Autorizado" + Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring,"" , "(Error:1001) Convenio no Autorizado");
+                    ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring,"" , "(Error:1001) Convenio no Autorizado");
                     double tt = watch.ElapsedMilliseconds * 0.001;
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
                 }
@@ -165,7 +165,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + x.ToString());
                 this.definir_directorios(_idconvenio, this._nombreArchivo);
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -192,7 +192,7 @@ namespace ClienteMiderio
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + 
                         "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión."+ Environment.NewLine +
                         "Codigo detectado: " + this._codigoPami + Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(this.pathRta, this.pathBkp, this._xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    ClassManejadorXml.generar_xml_error(this.pathRta, this.pathBkp, this._xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     double tt = watch.ElapsedMilliseconds * 0.001;
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
                 }
@@ -254,7 +254,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + e.Message);
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -293,7 +293,7 @@ namespace ClienteMiderio
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine +
                     "-(Error:1004) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -317,7 +317,7 @@ namespace ClienteMiderio
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine +
                     "-(Error:1005) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -340,7 +340,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -372,7 +372,7 @@ namespace ClienteMiderio
                     e.Message + Environment.NewLine);
 
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     double tt = watch.ElapsedMilliseconds * 0.001;
                     this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
                 }
@@ -424,7 +424,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + e.Message + Environment.NewLine);
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 double tt = watch.ElapsedMilliseconds * 0.001;
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tt + " segundos." + Environment.NewLine);
             }
@@ -534,7 +534,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + e.Message + Environment.NewLine);
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
             }
         }
 
@@ -557,7 +557,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + e.Message + Environment.NewLine);
 
                 this.cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, this.pathBkp, this._xmlstring, this._xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
 

@@ -11,7 +11,7 @@ namespace ClienteMiderio
 {
     /// <summary>
     /// Drives one validation file through a chain of steps, each calling the next on success. Every
-    /// failure branch writes an error reply and backup through generar_xlm_error, and most also
+    /// failure branch writes an error reply and backup through generar_xml_error, and most also
     /// delete the input file, so a file is not picked up again.
     /// </summary>
     class ClassManejador20APami
@@ -102,7 +102,7 @@ namespace ClienteMiderio
                             if (_urlValidador == "")
                             {
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1014) Convenio sin test" + System.Environment.NewLine);
-                                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
+                                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
                                 double l = watch.ElapsedMilliseconds * 0.001;
                                 ClassManejadorXml.borrar_xml(_fullpath);
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -127,7 +127,7 @@ namespace ClienteMiderio
                 {
                     cl_Observador.Frm_Main.Frm_Observador.escribir(String.Format(System.Environment.NewLine + "-Convenio : No detectado. Codigo erroneo: " + _idconvenio));
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "(Error:1012) Convenio no Detectado" + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1012) Convenio no Detectado");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1012) Convenio no Detectado");
                     ClassManejadorXml.borrar_xml(_fullpath);
                     double j = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + j + " segundos." + System.Environment.NewLine);
@@ -146,7 +146,7 @@ namespace ClienteMiderio
                     else
                     {
                         cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + System.Environment.NewLine);
-                        ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
+                        ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
                         double i = watch.ElapsedMilliseconds * 0.001;
                         ClassManejadorXml.borrar_xml(_fullpath);
                         cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + i + " segundos." + System.Environment.NewLine);
@@ -163,7 +163,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + a.ToString());
                 definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -184,7 +184,7 @@ namespace ClienteMiderio
                 else
                 {
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + System.Environment.NewLine + "Codigo detectado: " + _codigoPami + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     double l = watch.ElapsedMilliseconds * 0.001;
                     ClassManejadorXml.borrar_xml(_fullpath);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -243,7 +243,7 @@ namespace ClienteMiderio
                
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + a.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -279,7 +279,7 @@ namespace ClienteMiderio
                 
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + a.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -301,7 +301,7 @@ namespace ClienteMiderio
                 
                 ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + a.Message.ToString());
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -316,7 +316,7 @@ namespace ClienteMiderio
                 // Substring(13) removes the 13-character "ErrorHttpPost" prefix and leaves the
                 // detail text.
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -346,7 +346,7 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + a.Message + System.Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     double l = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
 
@@ -395,7 +395,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + a.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 double l = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + l + " segundos." + System.Environment.NewLine);
@@ -497,7 +497,7 @@ namespace ClienteMiderio
                 ClassManejadorXml.borrar_xml(_fullpath);
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + a.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
 
             }
         }
@@ -518,7 +518,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + a.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
 
             }
         }

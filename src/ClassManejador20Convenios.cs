@@ -89,7 +89,7 @@ namespace ClienteMiderio
                         {
                             ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, ART en 2.0: " + _idconvenio);
                             cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1015) Art en 2.0" + Environment.NewLine);
-                            ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1015) Art en 2.0");
+                            ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1015) Art en 2.0");
                             double timex2 = watch.ElapsedMilliseconds * 0.001;
                             cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex2 + " segundos." + Environment.NewLine);
                             return;
@@ -121,7 +121,7 @@ namespace ClienteMiderio
                                 {
                                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + _idconvenio);
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1014) Convenio sin test" + Environment.NewLine);
-                                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", " -(Error:1014) Convenio sin test");
+                                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", " -(Error:1014) Convenio sin test");
                                     double timex3 = watch.ElapsedMilliseconds * 0.001;
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex3 + " segundos." + Environment.NewLine);
                                     return;
@@ -159,7 +159,7 @@ namespace ClienteMiderio
                     {
                         ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Convenio no Autorizado.Nro Convenio: " + _idconvenio);
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + Environment.NewLine);
-                        ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
+                        ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
                         double timex4 = watch.ElapsedMilliseconds * 0.001;
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex4 + " segundos." + Environment.NewLine);
 
@@ -172,7 +172,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + exception1003.ToString());
                 definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double timex6 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex6 + " segundos." + Environment.NewLine);
             }
@@ -195,7 +195,7 @@ namespace ClienteMiderio
                 {
                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Codigo Incorrecto, Codigo pami (" + _codigoPami + ") diferente a la farmacia en sesión(" + ClassSession.cod_pami + ").");
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + Environment.NewLine + "Codigo detectado: " + _codigoPami + Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     double timex5 = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex5 + " segundos." + Environment.NewLine);
                 }
@@ -248,7 +248,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + exception1003.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double timex6 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex6 + " segundos." + Environment.NewLine);
             }
@@ -274,7 +274,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + exception1004.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 double timex7 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex7 + " segundos." + Environment.NewLine);
             }
@@ -294,7 +294,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + exception1005.Message.ToString());
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
                 double timex8 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex8 + " segundos." + Environment.NewLine);
                 
@@ -309,7 +309,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double timex9 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex9 + " segundos." + Environment.NewLine);
 
@@ -348,7 +348,7 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + exception1011.Message + Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     double timex10 = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex10 + " segundos." + Environment.NewLine);
                 }
@@ -396,7 +396,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + exception1007.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 double timex12 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + timex12 + " segundos." + Environment.NewLine);
              
@@ -517,7 +517,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + exception1009.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
             }
 
 
@@ -539,7 +539,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + exception1010.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
 

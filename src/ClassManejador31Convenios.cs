@@ -114,7 +114,7 @@ namespace ClienteMiderio
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1014) Convenio sin test" + Environment.NewLine);
                                 ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + _idconvenio);
 
-                                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
+                                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
                                 ClassManejadorXml.borrar_xml(_fullpath);
                                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -143,8 +143,8 @@ namespace ClienteMiderio
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "(Error:1012) Convenio no Detectado" + Environment.NewLine);
                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Convenio no Detectado.Nro Convenio: " + _idconvenio);
 
-                    //generamos xlm de error
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1012) Convenio no Detectado");
+                    //generamos xml de error
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1012) Convenio no Detectado");
                     ClassManejadorXml.borrar_xml(_fullpath);
                     var ts2 = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -164,8 +164,8 @@ namespace ClienteMiderio
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + Environment.NewLine);
                         ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Convenio no Autorizado.Nro Convenio: " + _idconvenio);
 
-                        //generamos xlm de error
-                        ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
+                        //generamos xml de error
+                        ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
                         ClassManejadorXml.borrar_xml(_fullpath);
                         var ts2 = watch.ElapsedMilliseconds * 0.001;
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -177,7 +177,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + e.ToString());
                 definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -200,8 +200,8 @@ namespace ClienteMiderio
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + Environment.NewLine + "Codigo detectado: " + _codigoPami + Environment.NewLine);
                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Codigo Incorrecto, Codigo pami (" + _codigoPami + ") diferente a la farmacia en sesión(" + ClassSession.cod_pami + ").");
 
-                    //generamos xlm de error
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    //generamos xml de error
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     ClassManejadorXml.borrar_xml(_fullpath);
                     var ts2 = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -252,8 +252,8 @@ namespace ClienteMiderio
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + e.Message);
 
-                //generamos xlm de error
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                //generamos xml de error
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -288,8 +288,8 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + Environment.NewLine );
                 
-                //generamos xlm de error
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                //generamos xml de error
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -312,8 +312,8 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + e.Message.ToString());
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + Environment.NewLine);
 
-                //generamos xlm de error
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                //generamos xml de error
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -331,8 +331,8 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13)+Environment.NewLine);
 
-                //generamos xlm de error
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                //generamos xml de error
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -365,8 +365,8 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + e.Message + System.Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                    //generamos xlm de error
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    //generamos xml de error
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     ClassManejadorXml.borrar_xml(_fullpath);
                     var ts2 = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -419,8 +419,8 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + e.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                //generamos xlm de error
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                //generamos xml de error
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 ClassManejadorXml.borrar_xml(_fullpath);
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
@@ -557,7 +557,7 @@ namespace ClienteMiderio
                 // Unlike the other error branches, the source file is removed here before the
                 // error answer is written.
                 ClassManejadorXml.borrar_xml(_fullpath);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
                 var ts2 = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + ts2 + " segundos." + Environment.NewLine);
             }
@@ -580,7 +580,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + e.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
 

@@ -97,7 +97,7 @@ namespace ClienteMiderio
                             if (_urlValidador == "")
                             {
                                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1014) Convenio sin test" + System.Environment.NewLine);
-                                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
+                                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", " - (Error:1014) Convenio sin test");
                                 ClassManejadorXml.borrar_xml(_fullpath);
 
                                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -141,7 +141,7 @@ namespace ClienteMiderio
                 else
                 {
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1001) Convenio no Autorizado");
                     ClassManejadorXml.borrar_xml(_fullpath);
 
                     var t = watch.ElapsedMilliseconds * 0.001;
@@ -153,7 +153,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + ex.ToString());
                 definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
 
                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -178,7 +178,7 @@ namespace ClienteMiderio
                 else
                 {
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + System.Environment.NewLine + "Codigo detectado: " + _codigoPami + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     ClassManejadorXml.borrar_xml(_fullpath);
 
                     var t = watch.ElapsedMilliseconds * 0.001;
@@ -232,7 +232,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + ex.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
 
                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -333,7 +333,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + ex.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 ClassManejadorXml.borrar_xml(_fullpath);
 
                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -355,7 +355,7 @@ namespace ClienteMiderio
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
                 // A failed post keeps the input file, unlike the other error branches, so it can
                 // be sent again.
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
 
                 var t = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + t + " segundos." + System.Environment.NewLine);
@@ -369,7 +369,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 ClassManejadorXml.borrar_xml(_fullpath);
 
                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -401,7 +401,7 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + ex.Message + System.Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     ClassManejadorXml.borrar_xml(_fullpath);
 
                     var t = watch.ElapsedMilliseconds * 0.001;
@@ -453,7 +453,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + ex.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 ClassManejadorXml.borrar_xml(_fullpath);
 
                 var t = watch.ElapsedMilliseconds * 0.001;
@@ -559,7 +559,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + ex.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
                 ClassManejadorXml.borrar_xml(_fullpath);
             }
         }
@@ -579,7 +579,7 @@ namespace ClienteMiderio
                 ClassManejadorXml.borrar_xml(_fullpath);
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + ex.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
     }

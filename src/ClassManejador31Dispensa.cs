@@ -61,7 +61,7 @@ namespace ClienteMiderio
                 {
                     definir_directorios(_idconvenio, _nombreArchivo);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1030) Codigo Incorrecto de Dispensa." + System.Environment.NewLine + "Codigo detectado: " + _idconvenio + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
                     double time_detection = watch.ElapsedMilliseconds * 0.001;
                     ClassManejadorXml.borrar_xml(_fullpath);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -71,7 +71,7 @@ namespace ClienteMiderio
             {
                 definir_directorios(_idconvenio, _nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1030) Codigo Incorrecto de Dispensa." + System.Environment.NewLine + "Codigo detectado: " + _idconvenio + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1030) Codigo Incorrecto de Dispensa.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -91,7 +91,7 @@ namespace ClienteMiderio
                 {
                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Dispensa no enviada, Codigo Incorrecto, Codigo pami (" + _codigoPami + ") diferente a la farmacia en sesión(" + ClassSession.cod_pami + ").");
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + System.Environment.NewLine + "Codigo detectado: " + _codigoPami + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     double time_detection = watch.ElapsedMilliseconds * 0.001;
                     ClassManejadorXml.borrar_xml(_fullpath);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -102,7 +102,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión, " + e.ToString());
                 ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Dispensa no enviada, Codigo Incorrecto, Codigo pami (" + _codigoPami + ") diferente a la farmacia en sesión(" + ClassSession.cod_pami + ").");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." + System.Environment.NewLine + "Codigo detectado: " + _codigoPami + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -139,7 +139,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1003) Error al procesar el Xml antes de envio.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -171,7 +171,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1004) Error al procesar el Xml antes de envio.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -191,7 +191,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + e.Message.ToString());
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Respuesta automatica del Cliente de Validación " + System.Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, "", "-(Error:1005) Error al procesar el Xml antes de envio.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -204,7 +204,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + _xmlstringRtaOriginal.Substring(13) + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRtaOriginal, "(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -230,7 +230,7 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + e.Message + System.Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                    ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     double time_detection = watch.ElapsedMilliseconds * 0.001;
                     ClassManejadorXml.borrar_xml(_fullpath);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -271,7 +271,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + e.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1007) Error al procesar el Xml de respuesta.");
                 double time_detection = watch.ElapsedMilliseconds * 0.001;
                 ClassManejadorXml.borrar_xml(_fullpath);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "Duración, detección, procesamiento: " + time_detection + " segundos." + System.Environment.NewLine);
@@ -313,7 +313,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("Error al bajar pdf" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1008) Error al generar o descargar Voucher/Ticket." + System.Environment.NewLine);
                 ClassManejadorXml.borrar_xml(_fullpath);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1008) Error al generar o descargar Voucher/Ticket.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1008) Error al generar o descargar Voucher/Ticket.");
             }
         }
 
@@ -356,7 +356,7 @@ namespace ClienteMiderio
                 ClassManejadorXml.borrar_xml(_fullpath);
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + e.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1009) Error al procesar el Xml de respuesta.");
             }
         }
 
@@ -373,7 +373,7 @@ namespace ClienteMiderio
                 ClassManejadorXml.borrar_xml(_fullpath);
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + e.Message + System.Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(System.Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + System.Environment.NewLine);
-                ClassManejadorXml.generar_xlm_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
+                ClassManejadorXml.generar_xml_error(pathRta, pathBkp, _xmlstring, _xmlstringRta, "-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
 

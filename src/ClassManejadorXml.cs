@@ -52,7 +52,7 @@ namespace ClienteMiderio
         /// The request, this reply and the raw answer go to pathBkp. The message is inserted
         /// without escaping, so '&lt;' or '&amp;' in it produce malformed XML.
         /// </summary>
-        public static void generar_xlm_error(string pathRta, string pathBkp, string ida, string rta, string error)
+        public static void generar_xml_error(string pathRta, string pathBkp, string ida, string rta, string error)
         {
 
             string enca1 = "<?xml version =\"1.0\" encoding=\"UTF-8\"?>"

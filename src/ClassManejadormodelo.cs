@@ -148,7 +148,7 @@ namespace ClienteMiderio
                                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Convenio sin test por el momento . Nro Convenio: " + this.idconv);
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1014) Convenio sin test" + Environment.NewLine);
 
-                                    this.generar_xlm_error(" - (Error:1014) Convenio sin test");
+                                    this.generar_xml_error(" - (Error:1014) Convenio sin test");
                                     double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
                                     return;
@@ -200,7 +200,7 @@ namespace ClienteMiderio
                     {
                         ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Convenio no Autorizado.Nro Convenio: " + this.idconv);
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1001) Convenio no Autorizado" + Environment.NewLine);
-                        this.generar_xlm_error("(Error:1001) Convenio no Autorizado");
+                        this.generar_xml_error("(Error:1001) Convenio no Autorizado");
                         double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                         cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
                     }
@@ -215,7 +215,7 @@ namespace ClienteMiderio
                 ClassLogs.StgrabarError("(Error:1003) Error al procesar el Xml antes del envio, " + e.ToString());
                 this.definir_directorios(this.idconv, this.nombreArchivo);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1003) Error al procesar el Xml antes de envio.");
+                this.generar_xml_error("-(Error:1003) Error al procesar el Xml antes de envio.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -238,7 +238,7 @@ namespace ClienteMiderio
                     ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Receta no enviada, Codigo Incorrecto, Codigo pami (" + this.cod_pami_org + ") diferente a la farmacia en sesión(" + ClassSession.cod_pami + ").");
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión." +
                                                                         Environment.NewLine + "Codigo detectado: " + cod_pami_org + Environment.NewLine);
-                    this.generar_xlm_error("(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
+                    this.generar_xml_error("(Error:1002) Codigo Incorrecto, Codigo pami diferente a la farmacia en sesión");
                     double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
                 }
@@ -298,7 +298,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1003) Error al arreglar xml. Error :" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1003) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1003) Error al procesar el Xml antes de envio.");
+                this.generar_xml_error("-(Error:1003) Error al procesar el Xml antes de envio.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -335,7 +335,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1004) Error al agregar envolturas a xml. Error :" + e.Message);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1004) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1004) Error al procesar el Xml antes de envio.");
+                this.generar_xml_error("-(Error:1004) Error al procesar el Xml antes de envio.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -359,7 +359,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1005) Mandar XML: " + e.Message.ToString());
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Respuesta automatica del Cliente de Validación " + Environment.NewLine + "-(Error:1005) Error al procesar el Xml antes del envio." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1005) Error al procesar el Xml antes de envio.");
+                this.generar_xml_error("-(Error:1005) Error al procesar el Xml antes de envio.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -375,7 +375,7 @@ namespace ClienteMiderio
                 // cartel en caso de error de conexion
                 ClassLogs.StgrabarError("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador");
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador. " + this.respuesta.Substring(13) + Environment.NewLine);
-                this.generar_xlm_error("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
+                this.generar_xml_error("(Error:1006) Error HTTP,posible desconexion de internet, consultar con el administrador.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -427,7 +427,7 @@ namespace ClienteMiderio
                 {
                     ClassLogs.StgrabarError("(Error:1011) Error arreglando mayor y menor de respuesta." + e.Message + Environment.NewLine);
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1011) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                    this.generar_xlm_error("-(Error:1011) Error arreglando mayor y menor de respuesta.");
+                    this.generar_xml_error("-(Error:1011) Error arreglando mayor y menor de respuesta.");
                     double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                     cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
                 }
@@ -484,7 +484,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1007) Error al eliminar_marca_y_guardar a xml. Error :" + e.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1007) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1007) Error al procesar el Xml de respuesta.");
+                this.generar_xml_error("-(Error:1007) Error al procesar el Xml de respuesta.");
                 double tiempo_total = watch.ElapsedMilliseconds * 0.001;
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "Duración, detección, procesamiento: " + tiempo_total + " segundos." + Environment.NewLine);
             }
@@ -661,7 +661,7 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1009) Error mostrando respuesta. " + e.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1009) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1009) Error al procesar el Xml de respuesta.");
+                this.generar_xml_error("-(Error:1009) Error al procesar el Xml de respuesta.");
             }
         }
 
@@ -679,12 +679,12 @@ namespace ClienteMiderio
             {
                 ClassLogs.StgrabarError("(Error:1010) Error al crear bkp. " + e.Message + Environment.NewLine);
                 cl_Observador.Frm_Main.Frm_Observador.escribir(Environment.NewLine + "-(Error:1010) Error al procesar el Xml de respuesta." + Environment.NewLine);
-                this.generar_xlm_error("-(Error:1010) Error al procesar el Xml de respuesta.");
+                this.generar_xml_error("-(Error:1010) Error al procesar el Xml de respuesta.");
             }
         }
 
         // genera archivo de error
-        public void generar_xlm_error(string error)
+        public void generar_xml_error(string error)
         {
             // si la respuesta es por correo electronico, en el path no existira nada
             // por lo tanto sera creado aqui para contener los datos
