@@ -491,7 +491,7 @@ namespace ClienteMiderio
             try
             {
                 ClassManejadorBD.grabar_log(ClassSession.cuit, ClassSession.cod_pami, "Respuesta de validación..");
-                this.cl_Observador.Frm_Main.Frm_Observador.escribir(string.Format(Environment.NewLine + "Respuesta del servidor", new object[0]));
+                this.cl_Observador.Frm_Main.Frm_Observador.escribir(string.Format(Environment.NewLine + "Respuesta del servidor"));
 
                 string resultado = Environment.NewLine + "-Resultado: " + ClassManejadorXml.buscar_nodo("", this._xmlstringRta, "Rta", "Descripcion") + Environment.NewLine +
                     "-" + ClassManejadorXml.buscar_nodo("", this._xmlstringRta, "Rta", "Mensaje") + Environment.NewLine;
@@ -609,10 +609,10 @@ namespace ClienteMiderio
             {
                 // Without per-agreement folders, all agreements share the RTA, BKP and OPF
                 // folders, so equal file names from different agreements overwrite each other.
-                this.pathIda = string.Format("{0}\\IDA", (object)this.pathDirProg);
-                this.pathRta = string.Format("{0}\\RTA\\{1}.xml", (object)this.pathDirProg, nombre);
-                this.pathBkp = string.Format("{0}\\BKP\\{1}bkp" + ".xml", (object)this.pathDirProg, nombre);
-                this.pathOpf = string.Format("{0}\\OPF\\{1}.pdf", (object)this.pathDirProg, nombre);
+                this.pathIda = string.Format("{0}\\IDA", this.pathDirProg);
+                this.pathRta = string.Format("{0}\\RTA\\{1}.xml", this.pathDirProg, nombre);
+                this.pathBkp = string.Format("{0}\\BKP\\{1}bkp" + ".xml", this.pathDirProg, nombre);
+                this.pathOpf = string.Format("{0}\\OPF\\{1}.pdf", this.pathDirProg, nombre);
             }            
         }
       

@@ -19,12 +19,7 @@ namespace ClienteMiderio
         /// </summary>
         public static string conectar()
         {
-            string cnx = "";
-            {
-                cnx= ClassSession.conexion ?? "Server=db-server.example;port=53306;Database=db_handlerfacaf;Uid=DB_USER;Pwd=DB_PASSWORD;sslmode=Required;";
-            }
-
-            return (cnx);
+            return ClassSession.conexion ?? "Server=db-server.example;port=53306;Database=db_handlerfacaf;Uid=DB_USER;Pwd=DB_PASSWORD;sslmode=Required;";
         }
         public static string EncodePassword(string originalPassword)
         {

@@ -86,7 +86,6 @@ namespace ClienteMiderio
         public static bool comprobar_convenio(string idconvenio){
             foreach (KeyValuePair<int, List<string>> item in ClassSession.conveniosAut)
             {
-                int key   = item.Key;
                 string convenio = item.Value[2].ToString();
                 if (convenio == idconvenio)
                 {
@@ -133,7 +132,6 @@ namespace ClienteMiderio
         {
             try
             {
-                string ida       = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>"+ Environment.NewLine;
                 int TagInicio   = respuesta.IndexOf("<MensajeADESFA");
                 int TagFin      = respuesta.IndexOf("</MensajeADESFA>");
                 int TagLargo    = TagFin - TagInicio;
@@ -157,7 +155,6 @@ namespace ClienteMiderio
             FileInfo myFile = new FileInfo(FullPath);
             try
             {
-                string print = string.Format(Environment.NewLine + "ESPERANDO NUEVO ARCHIVO...." + Environment.NewLine);    
                 myFile.Delete();
             }
             catch (Exception e)

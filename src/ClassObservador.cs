@@ -116,7 +116,6 @@ namespace ClienteMiderio
                 // finish before the file is read. Each event's handler thread blocks for the whole
                 // wait.
                 Thread.Sleep(3000);
-                WatcherChangeTypes wct = e.ChangeType;
                 string print = string.Format(Environment.NewLine + "Nuevo archivo Detectado...");
                 Frm_Main.Frm_Observador.escribir(print);
                 dtXml(e.Name, e.FullPath, opcion);

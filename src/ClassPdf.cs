@@ -221,11 +221,10 @@ namespace ClienteMiderio
 
             //fila 4
             string emi_date = buscar_nodo("", xml, "EncabezadoReceta", "FechaReceta");
-            string date = emi_date;
 
             // FechaReceta must be exactly eight digits as year, month, day. An absent tag yields
             // "", which makes ParseExact throw and aborts the receipt.
-            DateTime dateTime = DateTime.ParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture);
+            DateTime dateTime = DateTime.ParseExact(emi_date, "yyyyMMdd", CultureInfo.InvariantCulture);
             string th_date = dateTime.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
             stationCell = new PdfPCell(new Phrase("Emision: " + th_date, _standardFont));
