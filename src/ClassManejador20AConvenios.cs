@@ -122,8 +122,8 @@ namespace ClienteMiderio
                         // first, so the check in the third step and the restore in the response
                         // still use the original value.
                         string pr = item.Value[1].ToString();
-                        string doc = ClassManejadorXml.buscar_ruta_nodo("", _xmlstring, "Prestador", "Codigo");
-                        this._xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, doc, pr);
+                        string ruta = ClassManejadorXml.buscar_ruta_nodo("", _xmlstring, "Prestador", "Codigo");
+                        this._xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, ruta, pr);
                     }
                     
 
@@ -360,8 +360,8 @@ namespace ClienteMiderio
                     // conv_con_letra.
                     if (viene_con_letra)
                     {                        
-                        string doc = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "Validador", "Nombre");
-                        this._xmlstringRta = ClassManejadorXml.cambiar_un_nodo("", this._xmlstringRta, doc, this.conv_con_letra);
+                        string ruta = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "Validador", "Nombre");
+                        this._xmlstringRta = ClassManejadorXml.cambiar_un_nodo("", this._xmlstringRta, ruta, this.conv_con_letra);
                     }
 
                     this.segundo_paso_rtaValida();
@@ -388,12 +388,12 @@ namespace ClienteMiderio
             {
                 // Node paths are looked up on the text before the document is loaded, and are then
                 // used as XPath on the loaded document.
-                string codigoPa = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "Prestador", "Codigo");
+                string rutaCodigo = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "Prestador", "Codigo");
                 string buscar = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "EncabezadoMensaje", "Terminal");
                 string banderabuscar = ClassManejadorXml.buscar_ruta_nodo("", this._xmlstringRta, "Terminal", "Bandera");
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(this._xmlstringRta);
-                XmlNode x = doc.SelectSingleNode(codigoPa);
+                XmlNode x = doc.SelectSingleNode(rutaCodigo);
                 // Puts back the pharmacy's own code, undoing the per-agreement code that was
                 // substituted before sending.
                 x.InnerText = this._codigoPami;
@@ -439,10 +439,10 @@ namespace ClienteMiderio
             // is the tag index plus 11, and the length is the closing index minus that start,
             // giving "290020". This runs outside the try; a reply without the tag gives a negative
             // length and an empty code.
-            int el_codigoPaI = _xmlstringRta.IndexOf("<CodAccion>") + ("<CodAccion>").Length;
-            int el_codigoPaF = _xmlstringRta.IndexOf("</CodAccion>");
-            int el_codigoPaL = el_codigoPaF - el_codigoPaI;
-            string codigoPaCA = el_codigoPaL < 0 ? "" : _xmlstringRta.Substring(el_codigoPaI, el_codigoPaL);
+            int inicioAccion = _xmlstringRta.IndexOf("<CodAccion>") + ("<CodAccion>").Length;
+            int finAccion = _xmlstringRta.IndexOf("</CodAccion>");
+            int largoAccion = finAccion - inicioAccion;
+            string codAccion = largoAccion < 0 ? "" : _xmlstringRta.Substring(inicioAccion, largoAccion);
 
             try
             {
@@ -456,7 +456,7 @@ namespace ClienteMiderio
                 // is 290020. Printing also needs the session flag set to "S".
                 if (codRG == "0")
                 {
-                    if (codigoPaCA == "290020")
+                    if (codAccion == "290020")
                     {
                         ClassPdf pdf = new ClassPdf(_xmlstringRta, _nombreArchivo, pathOpf,_nombreConvenio, false);
                         pdf.crear_boucher();

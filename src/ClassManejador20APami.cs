@@ -230,11 +230,11 @@ namespace ClienteMiderio
                 var sw = new StringWriter();
                 var xw = new XmlTextWriter(sw);
                 xmldoc.WriteTo(xw);
-                String prueba = sw.ToString();
+                String cambiado = sw.ToString();
                 // The file on disk is overwritten with the marked XML. The string sent onward
                 // comes from the writer, not from the file.
                 xmldoc.Save(_fullpath);
-                _xmlstring = prueba;
+                _xmlstring = cambiado;
 
                 quinto_paso_XmlValida();
             }
@@ -409,7 +409,7 @@ namespace ClienteMiderio
             int inicio = _xmlstringRta.IndexOf("<CodAccion>") + "<CodAccion>".Length;
             int final = _xmlstringRta.IndexOf("</CodAccion>");
             int largo = final - inicio;
-            string procesai = largo < 0 ? "" : _xmlstringRta.Substring(inicio, largo);
+            string codAccion = largo < 0 ? "" : _xmlstringRta.Substring(inicio, largo);
 
              
             try
@@ -417,13 +417,13 @@ namespace ClienteMiderio
                 int inicioV = _xmlstringRta.IndexOf("<CodRtaGeneral>") + "<CodRtaGeneral>".Length;
                 int finalV = _xmlstringRta.IndexOf("</CodRtaGeneral>");
                 int largoV = finalV - inicioV;
-                string v_ii = _xmlstringRta.Substring(inicioV, largoV);
-                if (v_ii == "0")
+                string codRtaGeneral = _xmlstringRta.Substring(inicioV, largoV);
+                if (codRtaGeneral == "0")
                 {
                     // Only a general result of 0 together with action 290020 means there is a
                     // voucher PDF. It is downloaded to pathOpf and printed when the session
                     // setting imprimir is "S".
-                    if (procesai == "290020")
+                    if (codAccion == "290020")
                     {
                         string url = ClassManejadorXml.url(_xmlstringRta);
                         System.Net.WebClient wc = new System.Net.WebClient();

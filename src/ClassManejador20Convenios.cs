@@ -411,7 +411,7 @@ namespace ClienteMiderio
             int h2;
             h2 = g - f;
 
-            String l = h2 < 0 ? "" : _xmlstringRta.Substring(f, h2);//codigo que informa que es voucher-ticket, vacio si no viene
+            String codAccion = h2 < 0 ? "" : _xmlstringRta.Substring(f, h2);//codigo que informa que es voucher-ticket, vacio si no viene
 
             try
             {
@@ -420,13 +420,13 @@ namespace ClienteMiderio
                 int c;
                 c = b - a;
 
-                String p = _xmlstringRta.Substring(a, c);
+                String codRtaGeneral = _xmlstringRta.Substring(a, c);
 
                 // A voucher is built only when the general response code is "0" and the action
                 // code is "290020". Any other combination goes straight to showing the result.
-                if (p == "0")
+                if (codRtaGeneral == "0")
                 {
-                    if (l == "290020")
+                    if (codAccion == "290020")
                     {
 
                         ClassPdf pdff = new ClassPdf(_xmlstringRta, _nombreArchivo, pathOpf, this._nombreConvenio, art); //--> clase generacion pdf voucher-ticket
@@ -478,10 +478,10 @@ namespace ClienteMiderio
                 int c;
                 c = b - a;
 
-                String o = _xmlstringRta.Substring(a, c);
+                String codRtaGeneral = _xmlstringRta.Substring(a, c);
                 // Error lines from RtaAdicional are listed only for a non-zero general code, and
                 // only when that node path exists in the reply.
-                if (o != "0")
+                if (codRtaGeneral != "0")
                 {
                     if (xpathErrores != "")
                     {

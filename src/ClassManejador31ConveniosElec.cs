@@ -424,8 +424,8 @@ namespace ClienteMiderio
                 doc.LoadXml(_xmlstringRta);
 
                 //reemplazando codigo interno por codigo de itc-pami
-                XmlNode abc = doc.SelectSingleNode(a1);
-                abc.InnerText = _codigoPami;
+                XmlNode nodoCodigo = doc.SelectSingleNode(a1);
+                nodoCodigo.InnerText = _codigoPami;
 
                 //borra la marca de la respuesta, y el nodo terminal si solo tenia la marca.
                 if (_xmlstringRta.Contains("<Bandera>Cliente</Bandera>") == true)
@@ -476,9 +476,9 @@ namespace ClienteMiderio
                 int inicio2 = _xmlstringRta.IndexOf("<CodRtaGeneral>") + "<CodRtaGeneral>".Length;
                 int fin2 = _xmlstringRta.IndexOf("</CodRtaGeneral>");
                 int sub2 = fin2 - inicio2;
-                string codAccion2 = _xmlstringRta.Substring(inicio2, sub2);
+                string codRtaGeneral = _xmlstringRta.Substring(inicio2, sub2);
 
-                if (codAccion2 == "0")
+                if (codRtaGeneral == "0")
                 {
                     // The voucher PDF is downloaded only when CodRtaGeneral is "0" and CodAccion
                     // is "290020"; any other pair skips straight to showing the reply.
@@ -525,11 +525,11 @@ namespace ClienteMiderio
                 int inicio = _xmlstringRta.IndexOf("<CodRtaGeneral>") + "<CodRtaGeneral>".Length;
                 int fin = _xmlstringRta.IndexOf("</CodRtaGeneral>");
                 int sub = fin - inicio;
-                string codAccion = _xmlstringRta.Substring(inicio, sub);
+                string codRtaGeneral = _xmlstringRta.Substring(inicio, sub);
 
                 // The error lines under RtaAdicional are listed only when the general answer is
                 // not "0".
-                if (codAccion != "0")
+                if (codRtaGeneral != "0")
                 {
                     if (soloerrores != "")
                     {
