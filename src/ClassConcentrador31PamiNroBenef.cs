@@ -79,12 +79,12 @@ namespace ClienteMiderio
                             _urlValidador=entry.Value[3].ToString(); 
                         }                        
                         //Cambio de codigo
-                        string codAAnu = entry.Value[1].ToString();
+                        string codigoGeografico = entry.Value[1].ToString();
                         // The Prestador code in the outgoing XML is replaced with the agreement's
                         // code, while _codigoPami keeps the value read from the file for the
                         // session check and for restoring the reply.
-                        string RutaFinanciador = ClassManejadorXml.buscar_ruta_nodo(@"", _xmlstring, @"Prestador", "Codigo");
-                        _xmlstring = ClassManejadorXml.cambiar_un_nodo(@"", _xmlstring, RutaFinanciador, codAAnu);//buscamos ruta del nodo Prestador y cambiamos su valor
+                        string RutaPrestador = ClassManejadorXml.buscar_ruta_nodo(@"", _xmlstring, @"Prestador", "Codigo");
+                        _xmlstring = ClassManejadorXml.cambiar_un_nodo(@"", _xmlstring, RutaPrestador, codigoGeografico);//buscamos ruta del nodo Prestador y cambiamos su valor
                         //fin de cambio de codigo
                     }                  
                     
@@ -474,8 +474,8 @@ namespace ClienteMiderio
         {
             XmlElement element = doc.CreateElement(nodo);
             element.InnerText = valor;
-            XmlNode NuevoNodo = doc.SelectNodes("//" + referencia).Item(0);  //buscamos referencia(donde se insertara el elemento)
-            NuevoNodo.AppendChild(element); //agregamos elemento con el contenido de arriba
+            XmlNode nodoReferencia = doc.SelectNodes("//" + referencia).Item(0);  //buscamos referencia(donde se insertara el elemento)
+            nodoReferencia.AppendChild(element); //agregamos elemento con el contenido de arriba
             return doc;
         }
     }

@@ -99,13 +99,13 @@ namespace ClienteMiderio
                         {                                                        
                             _urlValidador = entry.Value[3].ToString();
                         }
-                        string _idconvenio31p = entry.Value[1].ToString();
+                        string codigoGeografico = entry.Value[1].ToString();
                         string path = ClassManejadorXml.buscar_ruta_nodo("", _xmlstring, "Prestador", "Codigo");
                         // The provider code is overwritten only after _codigoPami has captured the
                         // original value. The session check in tercer_paso still sees the file's
                         // own code, and segundo_paso_rtaValida puts that code back into the
                         // response.
-                        _xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, path, _idconvenio31p);
+                        _xmlstring = ClassManejadorXml.cambiar_un_nodo("", _xmlstring, path, codigoGeografico);
                     }
                 }
                 // An empty name means no authorised agreement matched the file's Financiador code.
@@ -551,8 +551,8 @@ namespace ClienteMiderio
         {
             XmlElement element = doc.CreateElement(nodo);
             element.InnerText = valor;
-            XmlNode reemplazar = doc.SelectNodes("//" + referencia).Item(0);
-            reemplazar.AppendChild(element);
+            XmlNode nodoReferencia = doc.SelectNodes("//" + referencia).Item(0);
+            nodoReferencia.AppendChild(element);
             return doc;
         }
 

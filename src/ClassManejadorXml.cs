@@ -202,7 +202,7 @@ namespace ClienteMiderio
             }
         }
         /// <summary>
-        /// LIleBer por nodos anidados. Retorna texto uniro, no lineas.
+        /// Lee por nodos anidados. Retorna texto unico, no lineas.
         /// </summary>
         /// <returns>String con el valor del tag</returns>
         public static string buscar_nodo(string path, string respuesta, string nodoPadre, string nodoHijo)
@@ -254,8 +254,8 @@ namespace ClienteMiderio
         {
             XmlElement nuevo = doc.CreateElement(nodo);
             nuevo.InnerText = valor;
-            XmlNode nuevo2 = doc.SelectNodes("//" + referencia).Item(0);
-            nuevo2.AppendChild(nuevo);
+            XmlNode nodoReferencia = doc.SelectNodes("//" + referencia).Item(0);
+            nodoReferencia.AppendChild(nuevo);
             return doc;
         }
         /// <summary>

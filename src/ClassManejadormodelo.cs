@@ -159,13 +159,13 @@ namespace ClienteMiderio
                                 this.urlvalidador = convenio.Value[3].ToString();
                             }
 
-                            string igual = convenio.Value[1].ToString();
+                            string codigoGeografico = convenio.Value[1].ToString();
 
                             // path de ruta a nodo prestador codigo
                             string fuentepar = this.buscar_ruta_nodo("", this.xml_string, "Prestador", "Codigo");
 
                             // cambio el nodo por la constante
-                            this.xml_string = this.cambiar_un_nodo("", this.xml_string, fuentepar, igual);
+                            this.xml_string = this.cambiar_un_nodo("", this.xml_string, fuentepar, codigoGeografico);
                         }
                     }
                 }
@@ -320,14 +320,14 @@ namespace ClienteMiderio
                 string ultima = "</validar></soapenv:Body></soapenv:Envelope>";
 
                 // Converti todo el xml en un solo string
-                string prueba = "";
-                prueba += primera;
-                prueba += this.xml_string;
-                prueba += ultima;
+                string envuelto = "";
+                envuelto += primera;
+                envuelto += this.xml_string;
+                envuelto += ultima;
 
                 // edito el metodo para mandarlo al siguiente metodo
 
-                this.xml_string = prueba;
+                this.xml_string = envuelto;
 
                 this.sexto_paso_XmlValida();
             }
