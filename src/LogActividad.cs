@@ -5,19 +5,19 @@ namespace ClienteMiderio
 {
     public partial class LogActividad : Form
     {
-        private System.Windows.Forms.Panel frm_Main;
+        private System.Windows.Forms.Panel pnl_Main;
 
         /// <summary>
         /// Stores the host panel that was passed in, even though this class never reads it.
         /// </summary>
-        internal System.Windows.Forms.Panel Frm_Main
+        internal System.Windows.Forms.Panel Pnl_Main
         {
-            get { return frm_Main; }
-            set { frm_Main = value; }
+            get { return pnl_Main; }
+            set { pnl_Main = value; }
         }
         public LogActividad(Panel main)
         {
-            this.Frm_Main = main;
+            this.Pnl_Main = main;
             InitializeComponent();
         }
 
